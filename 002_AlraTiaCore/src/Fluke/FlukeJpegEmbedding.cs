@@ -13,7 +13,7 @@ public static class FlukeJpegEmbedding
     /// APP9 marker. The carrier rides in an application segment, so ordinary JPEG decoders skip it.
     /// </summary>
     public const byte Marker = 0xE9;
-    private static ReadOnlySpan<byte> Signature => "MELLEREL_IS2\0"u8;
+    private static ReadOnlySpan<byte> Signature => "MELLEREL_IS2\0\0\0\0"u8;
     private const byte Version = 1;
     private const int SignatureLength = 16;
     /// <summary>

@@ -40,7 +40,7 @@ public static class FlukeLegacyIs2Reader
         // 23.399999618530273 and comes back as 23.4.
         double backgroundC = Math.Round(BinaryPrimitives.ReadSingleBigEndian(objectParameters[4..]), 3);
         return new FlukeIs2Image(counts.GetLength(1), counts.GetLength(0), counts, curve,
-            backgroundC, emissivity, 1.0, ParseCaptureTime(Find(is2, sections, CaptureSection)));
+            emissivity, backgroundC, 1.0, ParseCaptureTime(Find(is2, sections, CaptureSection)), null, null, null);
     }
 
     private static List<(ushort Id, int Offset, int Length)> ReadSections(byte[] is2)

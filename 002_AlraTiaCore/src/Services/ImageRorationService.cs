@@ -1,5 +1,4 @@
 using AlraTia.Core.Domain;
-using AlraTia.Core.Validation;
 
 namespace AlraTia.Core.Services;
 
@@ -103,6 +102,9 @@ public static class ThermalEvaluator
     public const int MaximumSpotCount = 3;
     public const double CautionThreshold = 5.0;
     public const double FailThreshold = 10.0;
+
+    /// <summary>The value as displayed: rounded to one decimal, halves away from zero.</summary>
+    public static double Displayed(double value) => Math.Round(value, 1, MidpointRounding.AwayFromZero);
 
     public static ThermalEvaluation Evaluate(double[,] temperatures, IReadOnlyList<ThermalPoint> spots, ThermalBox? box)
     {
