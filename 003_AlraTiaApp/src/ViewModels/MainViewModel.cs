@@ -382,25 +382,27 @@ public sealed class MainViewModel : ObservableObject
     public void ApplyTemplateCatalog(IReadOnlyList<TemplateCatalogEntry> entries)
     {
         _templateCatalog = Array.AsReadOnly(entries.ToArray());
-        var hadStoredSelection = !string.IsNullOrWhiteSpace(_settings.TemplatePackageId)
+        var hadTemplate = !string.IsNullOrWhiteSpace(_settings.TemplatePackageId)
             || !string.IsNullOrWhiteSpace(_settings.TemplatePackageVersion)
             || !string.IsNullOrWhiteSpace(_settings.TemplatePackageSha256);
-        // A stored selection matches only when package id, version and hash all match.
-        var selected = _templateCatalog.FirstOrDefault(entry =>
+        // A saved template matches only when id, version and SHA-256 all agree, so a changed
+        // package is not treated as the same one.
+        var savedTemplate = _templateCatalog.FirstOrDefault(entry =>
             entry.PackageId == _settings.TemplatePackageId
             && entry.Version == _settings.TemplatePackageVersion
             && entry.PackageSha256 == _settings.TemplatePackageSha256);
-        // The default package is chosen only when no selection was ever stored and no older-style
-        // selection was detected; only this fallback is persisted.
-        var legacyDefault = !hadStoredSelection && !_settings.LegacyTemplateSelectionDetected
+        // The free default template is picked automatically only for a first run, with nothing
+        // saved and no legacy selection detected; a saved template that has vanished is never
+        // silently replaced.
+        var freeTemplate = !hadTemplate && !_settings.LegacyTemplateSelectionDetected
             ? _templateCatalog.FirstOrDefault(entry => entry.PackageId == "mellerel.default")
             : null;
-        SetSelectedTemplate(selected ?? legacyDefault, persist: legacyDefault is not null);
-        // Status precedence: a selection, then a stored selection that is gone, then an empty
-        // catalog, then a plain prompt.
+        // Only the automatic free pick is persisted; restoring the saved entry leaves the settings
+        // as they are.
+        SetSelectedTemplate(savedTemplate ?? freeTemplate, freeTemplate is not null);
         _templateSelectionStatus = _selectedTemplate is not null
             ? "본문과 갑지는 선택한 양식 한 세트로 저장합니다."
-            : hadStoredSelection || _settings.LegacyTemplateSelectionDetected
+            : hadTemplate || _settings.LegacyTemplateSelectionDetected
                 ? "이전에 사용한 양식을 확인할 수 없습니다. 구매한 양식을 다시 선택해주세요."
                 : _templateCatalog.Count == 0
                     ? "사용 가능한 양식이 없습니다. 구매 내역을 확인한 뒤 새로고침해주세요."
@@ -486,9 +488,9 @@ public sealed class MainViewModel : ObservableObject
 
     private void UpdateLicense(LicenseSnapshot snapshot)
     {
-        // A snapshot with no expiry, or an expired one, counts as inactive.
-        _licenseIsActive = snapshot.State == LicenseState.Authorized
-            && snapshot.ValidUntil is { } validUntil && validUntil > DateTimeOffset.UtcNow;
+        // Without the application license service, the license counts as active only when its
+        // state is Active and it has an expiry time still in the future.
+        _licenseIsActive = snapshot.State == LicenseState.Active && snapshot.ValidUntil is { } validUntil && validUntil > DateTimeOffset.UtcNow;
         LicenseText = snapshot.DisplayName;
         OnPropertyChanged(nameof(IsLicensed));
         OnPropertyChanged(nameof(IsLicenseLocked));
@@ -498,29 +500,26 @@ public sealed class MainViewModel : ObservableObject
 
     private async Task<bool> VerifyBeforeNewOperationAsync()
     {
-        if (!IsIdle)
-        {
-            return false;
-        }
-        // Marking admission as pending makes IsIdle false during the await, so a second operation
-        // can't pass the first check meanwhile.
+        if (!IsIdle) return false;
+        // While local license verification is awaited, IsIdle reports false, so a second command
+        // cannot slip through and start its own operation during the check.
         _licenseAdmissionPending = true;
         OnPropertyChanged(nameof(IsIdle));
         OnPropertyChanged(nameof(CanRetry));
-        bool authorized;
         try
         {
-            // A service without local verification admits without a check.
-            authorized = _licenseService is not IApplicationLicenseService verifyable || await verifyable.VerifyLocalAsync();
+            if (_licenseService is IApplicationLicenseService application && !await application.VerifyLocalAsync()) return false;
         }
         finally
         {
             _licenseAdmissionPending = false;
+            // Admission is re-checked after the await: a license state change, closing or another
+            // operation may have started while local verification ran, so the answer is IsIdle at
+            // that moment, not merely the verification result.
             OnPropertyChanged(nameof(IsIdle));
             OnPropertyChanged(nameof(CanRetry));
         }
-        // IsIdle is checked again because closing or a licence change can happen during the await.
-        return authorized && IsIdle;
+        return IsIdle;
     }
 
     public async Task AddPhotosAsync(IReadOnlyList<string> paths)
@@ -1024,32 +1023,19 @@ public sealed class MainViewModel : ObservableObject
 
     public async Task<bool> RunBusyAsync(string status, Func<IProgress<double>, CancellationToken, Task> action)
     {
-        if (!await VerifyBeforeNewOperationAsync())
-        {
-            return false;
-        }
+        if (!await VerifyBeforeNewOperationAsync()) return false;
         BeginOperation(status);
         var operation = _operationCancellation!;
-        // Progress<T> posts reports to the captured context, so they can arrive after this
-        // operation ended or was cancelled; those are ignored. Values are fractions from 0 to 1
-        // shown as percent.
         var progress = new Progress<double>(value =>
         {
-            if (!ReferenceEquals(_operationCancellation, operation) || operation.IsCancellationRequested)
-            {
-                return;
-            }
+            // Progress reports from an earlier operation, or arriving after cancel, are ignored so
+            // they cannot overwrite a newer status.
+            if (_operationCancellation != operation || operation.IsCancellationRequested) return;
             ProgressValue = Math.Clamp(value * 100, 0, 100);
             Status = $"{status} {value:P0}";
         });
-        try
-        {
-            await action(progress, operation.Token);
-        }
-        finally
-        {
-            EndOperation();
-        }
+        try { await action(progress, operation.Token); }
+        finally { EndOperation(); }
         return true;
     }
 
@@ -1095,7 +1081,8 @@ public sealed class MainViewModel : ObservableObject
     private void BeginOperation(string status, bool indeterminate = false)
     {
         _operationCancellation = new CancellationTokenSource();
-        // Continuations run asynchronously, so awaiters never run inside EndOperation.
+        // Continuations run asynchronously so that awaiting OperationCompletion cannot run inline
+        // inside EndOperation.
         _operationCompletion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         Status = status;
         ProgressValue = 0;
@@ -1258,9 +1245,12 @@ public sealed class MainViewModel : ObservableObject
         _settingsTimer.Start();
     }
 
+    /// <summary>
+    /// Writes pending settings at once; it must be called before shutdown or the last changes
+    /// within 500 ms are lost.
+    /// </summary>
     public void FlushSettings()
     {
-        // Stopping the pending tick keeps the same state from being written twice.
         _settingsTimer.Stop();
         _settingsService.Save(_settings);
     }
