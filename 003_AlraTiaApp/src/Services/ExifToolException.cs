@@ -20,20 +20,3 @@ public sealed class ExifToolException : IOException
 
     public ExifToolFailureKind Kind { get; }
 }
-
-/// <summary>ExifToolException에 담기는 실패 분류입니다.</summary>
-public enum ExifToolFailureKind
-{
-    ExecutableNotFound,
-    UntrustedExecutable,
-    RuntimeNotFound,
-    JsonFormatFileMissing,
-    RequestTimedOut,
-    ProcessExited,
-    CommandFailed,
-    OutputLimitExceeded,
-    MetadataLimitExceeded,
-    InvalidMetadata,
-    TemporaryFileFailure,
-    TeardownFailure
-}

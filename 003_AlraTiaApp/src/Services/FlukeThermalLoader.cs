@@ -30,7 +30,7 @@ public sealed class FlukeThermalLoader
         // An embedded JPEG must yield an IS2 block; plain .is2 bytes are parsed as they are.
         // Standard JPEG metadata is read only in the embedded case and otherwise stays null and
         // unsupported.
-        if (kind == ThermalFileKind.FlukeJpegEmbedded)
+        if (kind == ThermalFileKind.FlukeEditedJpeg)
         {
             if (!FlukeJpegEmbedding.TryExtract(bytes, out is2))
             {
