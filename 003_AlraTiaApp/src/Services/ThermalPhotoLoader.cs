@@ -9,13 +9,8 @@ namespace AlraTia.App.Services;
 /// </summary>
 public sealed class ThermalPhotoLoader
 {
-    private readonly ExifToolThermalLoader _flir;
+    private readonly ExifToolThermalLoader _flir = new();
     private readonly FlukeThermalLoader _fluke = new();
-
-    public ThermalPhotoLoader(string? exifToolPath = null)
-    {
-        _flir = new ExifToolThermalLoader(exifToolPath);
-    }
 
     /// <summary>Checks ExifTool, which FLIR photos need, before a batch of loads.</summary>
     public Task CheckAvailabilityAsync(CancellationToken cancellationToken = default) =>
