@@ -39,7 +39,9 @@ public partial class LicenseWindow : Window
 
     void Session_OnStateChanged(object? sender, EventArgs e)
     {
-        UpdateState();
+        // The session raises StateChanged from thread-pool continuations too, so the controls are
+        // updated on this window's thread.
+        Dispatcher.InvokeAsync(UpdateState);
     }
 
     void UpdateState()

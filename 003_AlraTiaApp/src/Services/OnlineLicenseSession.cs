@@ -4,6 +4,8 @@ using MelleRel.Licensing;
 using MelleRel.Licensing.Offline;
 using MelleRel.Licensing.Templates;
 using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
 
 using System.Windows.Threading;
 using AlraTia.Core.Licensing;
@@ -14,7 +16,13 @@ namespace AlraTia.App.Services;
 public sealed class OnlineLicenseSession : IApplicationLicenseService, ILicenseService,
     IApplicationWeatherService, IDisposable
 {
-    private const string ApiOrigin = "https://api.vendor.example/";
+    private const string DefaultApiOrigin = "https://api.vendor.example/";
+    /// <summary>
+    /// Read once. The environment variable ALRATIA_API_ORIGIN points a run at another licence
+    /// server origin, such as the stand-in on this machine; unset or empty, the const above.
+    /// </summary>
+    private static readonly string ApiOrigin =
+        Environment.GetEnvironmentVariable("ALRATIA_API_ORIGIN") is { Length: > 0 } origin ? origin : DefaultApiOrigin;
     private const string PackageHost = "packages.vendor.example";
     private const string LicensePublicKeyPem =
         "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEOndc2r0S9BvC9weWN8nnI6gv/DojRcm3IkS2pHSOSHNNwN9dlJdPsdoP2N+xMeQm5t/uFeDtKWeilk4BBBEiXg==";
@@ -170,7 +178,7 @@ public sealed class OnlineLicenseSession : IApplicationLicenseService, ILicenseS
         {
             UpdateOfflineState(notify: false);
         }
-        var state = IsAuthorized ? LicenseState.Active : LicenseState.Unauthorized;
+        var state = IsAuthorized ? LicenseState.Active : LicenseState.NotActivated;
         DateTimeOffset? optionalLimit = IsAuthorized
             ? (_offlineEnabled ? _offlineUntil : _grant?.ExpiresAt) : null;
         return Task.FromResult(new LicenseSnapshot(state, _status, optionalLimit));

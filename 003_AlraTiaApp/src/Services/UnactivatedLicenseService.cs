@@ -9,7 +9,7 @@ namespace AlraTia.App.Services;
 internal sealed class UnactivatedLicenseService : ILicenseService
 {
     private static readonly LicenseSnapshot Locked = new(
-        LicenseState.Unactivated,
+        LicenseState.NotActivated,
         "라이선스 인증이 필요합니다.",
         null,
         null);

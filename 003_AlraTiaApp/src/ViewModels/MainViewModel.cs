@@ -487,7 +487,7 @@ public sealed class MainViewModel : ObservableObject
     private void UpdateLicense(LicenseSnapshot snapshot)
     {
         // A snapshot with no expiry, or an expired one, counts as inactive.
-        _licenseIsActive = snapshot.State == LicenseState.Authorized
+        _licenseIsActive = snapshot.State == LicenseState.Active
             && snapshot.ValidUntil is { } validUntil && validUntil > DateTimeOffset.UtcNow;
         LicenseText = snapshot.DisplayName;
         OnPropertyChanged(nameof(IsLicensed));
