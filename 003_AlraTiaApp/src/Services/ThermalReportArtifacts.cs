@@ -6,6 +6,6 @@ namespace AlraTia.App.Services;
 /// ReusableCompositeImage may be null, so consumers must handle its absence.
 /// </summary>
 public sealed record ThermalReportArtifacts(
-    ReportImage ThermalImage,
-    ReportImage RealImage,
+    ReportImage? ThermalImage,
+    ReportImage? RealImage,
     BitmapSource? ReusableCompositeImage);
