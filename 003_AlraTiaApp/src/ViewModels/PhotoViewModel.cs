@@ -211,11 +211,12 @@ public sealed partial class PhotoViewModel : ObservableObject
     public double OffsetY => _offsetY;
     public int Rotation => _rotation;
     /// <summary>
-    /// Nonzero only when the current grid is landscape after an odd number of turns. It gives the
-    /// turns that undo the rotation: rotation 3 gives 1, and rotation 1 gives 3.
+    /// Nonzero only for a landscape image after an odd number of quarter turns. It returns the
+    /// turns that undo the rotation, e.g. rotation 3 gives 1 and rotation 1 gives 3.
     /// </summary>
-    public int PointingDisplayQuarterTurns =>
-        ThermalWidth <= ThermalHeight || (_rotation & 1) != 1 ? 0 : NormalizeQuarterTurns(-_rotation);
+    public int PointingDisplayQuarterTurns => ThermalWidth <= ThermalHeight || (_rotation & 1) != 1
+        ? 0
+        : NormalizeQuarterTurns(-_rotation);
     public int ThermalWidth => Temperatures.GetLength(1);
     public int ThermalHeight => Temperatures.GetLength(0);
     public IReadOnlyList<ThermalPoint> Spots => _spots;
@@ -339,11 +340,14 @@ public sealed partial class PhotoViewModel : ObservableObject
         set => SetOverlayAlignment(value, changeX: false);
     }
 
+    /// <summary>
+    /// Portrait images align along Y and landscape images along X. This value reads and writes
+    /// whichever axis applies.
+    /// </summary>
     public double OverlayAlignment
     {
-        // Square grids count as landscape and use the X offset, matching the axis text below.
         get => ThermalWidth < ThermalHeight ? OverlayAlignmentY : OverlayAlignmentX;
-        set => SetOverlayAlignment(value, changeX: ThermalWidth >= ThermalHeight);
+        set => SetOverlayAlignment(value, ThermalWidth >= ThermalHeight);
     }
 
     /// <summary>
@@ -361,8 +365,9 @@ public sealed partial class PhotoViewModel : ObservableObject
 
     public string OverlayAlignmentText => AlignmentText(OverlayAlignment);
 
-    public string OverlayAlignmentAxisText =>
-        ThermalWidth < ThermalHeight ? "− 위쪽 · 메타 기준 0 · 아래쪽 +" : "− 왼쪽 · 메타 기준 0 · 오른쪽 +";
+    public string OverlayAlignmentAxisText => ThermalWidth < ThermalHeight
+        ? "− 위쪽 · 메타 기준 0 · 아래쪽 +"
+        : "− 왼쪽 · 메타 기준 0 · 오른쪽 +";
 
     public bool PreviewScaleBar
     {
@@ -433,6 +438,7 @@ public sealed partial class PhotoViewModel : ObservableObject
 
     public void ApplyDefaults(AppSettings settings)
     {
+        // Nothing is redrawn or notified when the settings match the current values.
         if (!ApplyDefaultValues(settings)) return;
         RefreshRender();
         NotifyDisplaySettings();
@@ -440,7 +446,8 @@ public sealed partial class PhotoViewModel : ObservableObject
 
     public bool AddSpot(ThermalPoint point)
     {
-        // No more than three spots. An off-grid point is refused and reported as false.
+        // Only three spots are allowed. A point outside the image is rejected and false is
+        // returned.
         if (_spots.Count >= 3 || !IsInside(point)) return false;
         _spots.Add(point);
         RecalculateMarks();
@@ -459,6 +466,8 @@ public sealed partial class PhotoViewModel : ObservableObject
     public void SetBox(ThermalBox box)
     {
         var clamped = ClampBox(box);
+        // The comparison uses the clamped box, so a box dragged past the edges that clamps to the
+        // current box causes no recalculation.
         if (_box == clamped) return;
         _box = clamped;
         RecalculateMarks();
@@ -635,9 +644,27 @@ public sealed partial class PhotoViewModel : ObservableObject
             _boxAnalysis?.Statistics);
     }
 
-    public BitmapSource RenderBaseThermal(
-        bool includePreviewScaleBar = true,
-        int minimumLongEdge = 960) => ThermalRenderer.RenderXY(Temperatures, Palette, ScaleMode, RealImage, RealToIr, OffsetX, OffsetY, Lining, LiningStrength, LiningWidth, Shadow, ShadowStrength, ShadowMode, OverlayAlignmentX, OverlayAlignmentY, includePreviewScaleBar && PreviewScaleBar, minimumLongEdge);
+    public BitmapSource RenderBaseThermal(bool includePreviewScaleBar = true, int minimumLongEdge = 960)
+    {
+        return ThermalRenderer.RenderXY(
+            Temperatures,
+            Palette,
+            ScaleMode,
+            RealImage,
+            RealToIr,
+            OffsetX,
+            OffsetY,
+            Lining,
+            LiningStrength,
+            LiningWidth,
+            Shadow,
+            ShadowStrength,
+            ShadowMode,
+            OverlayAlignmentX,
+            OverlayAlignmentY,
+            includePreviewScaleBar && PreviewScaleBar,
+            minimumLongEdge);
+    }
 
     public byte[] ThermalPngBytes() => ThermalExportRenderer.RenderThermalPng(this);
 
@@ -645,18 +672,30 @@ public sealed partial class PhotoViewModel : ObservableObject
 
     public byte[]? RealPngBytes() => ThermalExportRenderer.RenderRealPng(this);
 
-    public AlraTiaMetadata CreateSaveMetadata(string location) =>
-        JpegMetadataService.CreateMetadata(location, TargetName, Spots, Box, Rotation,
-            ToSavedPalette(Palette), ToSavedScale(ScaleMode), Lining, LiningStrength,
-            ToSavedLiningWidth(LiningWidth), Shadow, ShadowStrength,
+    public AlraTiaMetadata CreateSaveMetadata(string location)
+    {
+        return JpegMetadataService.CreateMetadata(
+            location,
+            TargetName,
+            Spots,
+            Box,
+            Rotation,
+            ToSavedPalette(Palette),
+            ToSavedScale(ScaleMode),
+            Lining,
+            LiningStrength,
+            ToSavedLiningWidth(LiningWidth),
+            Shadow,
+            ShadowStrength,
             ToSavedShadowMode(ShadowMode),
-            orientationNormalized: _orientationNormalized,
-            overlayAlignment: OverlayAlignment,
-            overlayAlignmentX: OverlayAlignmentX,
-            overlayAlignmentY: OverlayAlignmentY,
-            previewScaleBar: PreviewScaleBar,
-            weatherRegion: _weatherRegionJson,
+            _orientationNormalized,
+            OverlayAlignment,
+            OverlayAlignmentX,
+            OverlayAlignmentY,
+            PreviewScaleBar,
+            _weatherRegionJson,
             gradeSelection: PhotoJudgement.ToSaved(GradeSelection));
+    }
 
     /// <summary>
     /// A spot whose temperature is not finite shows "계산 불가"; unused spot slots show "-".
@@ -724,17 +763,19 @@ public sealed partial class PhotoViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Render exceptions are caught below, since nothing awaits this method. Every setting is read
-    /// here on the calling thread, so the worker never touches view model state that later edits
-    /// could change.
+    /// async void, because the only caller is UI code that does not await. Every exception is
+    /// caught below, so none escapes.
     /// </summary>
     private async void QueuePreview()
     {
+        // A newer request cancels the older one. Only the latest token source is kept.
         _previewCancellation?.Cancel();
         var cancellation = new CancellationTokenSource();
         _previewCancellation = cancellation;
         var revision = _renderRevision;
         var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        // Every input is copied into locals on the UI thread. The worker then never reads
+        // view-model state that could change while it runs.
         var temperatures = Temperatures;
         var realImage = RealImage;
         var palette = Palette;
@@ -755,44 +796,58 @@ public sealed partial class PhotoViewModel : ObservableObject
         PreviewError = string.Empty;
         try
         {
-            var image = await PreviewRenderWorker.RunAsync(() =>
+            var rendered = await PreviewRenderWorker.RunAsync(() =>
             {
-                var rendered = ThermalRenderer.RenderXY(temperatures, palette, scale, realImage,
-                    realToIr, offsetX, offsetY, lining, liningStrength, liningWidth, shadow,
-                    shadowStrength, shadowMode, alignmentX, alignmentY, scaleBar,
+                var image = ThermalRenderer.RenderXY(
+                    temperatures,
+                    palette,
+                    scale,
+                    realImage,
+                    realToIr,
+                    offsetX,
+                    offsetY,
+                    lining,
+                    liningStrength,
+                    liningWidth,
+                    shadow,
+                    shadowStrength,
+                    shadowMode,
+                    alignmentX,
+                    alignmentY,
+                    scaleBar,
                     960);
-                // Freezing lets the bitmap built on the worker be used on the UI thread.
-                if (!rendered.IsFrozen) rendered.Freeze();
-                return rendered;
+                // A frozen bitmap can be passed from the worker thread to the UI thread.
+                if (!image.IsFrozen) image.Freeze();
+                return image;
             }, cancellation.Token);
-            // A result is applied only if this request is still the newest, the preview is still
-            // shown, and no setting changed meanwhile.
-            if (!cancellation.IsCancellationRequested && _previewActive &&
-                revision == _renderRevision)
+            // The result is dropped if it was cancelled, if the preview went inactive, or if
+            // settings changed since it started. That keeps a stale frame from replacing a newer
+            // one.
+            if (!cancellation.IsCancellationRequested && _previewActive && revision == _renderRevision)
             {
-                ThermalImage = image;
+                ThermalImage = rendered;
                 _completedRenderRevision = revision;
                 AppLog.Info($"미리보기 완료 · {stopwatch.Elapsed.TotalMilliseconds:0}ms");
             }
         }
         catch (OperationCanceledException)
         {
-            // The preview request was cancelled.
         }
-        catch (Exception error)
+        catch (Exception exception)
         {
-            // Errors from an outdated request are dropped without a message.
+            // Only the current request reports an error. Failures from superseded renders are
+            // ignored.
             if (!cancellation.IsCancellationRequested && revision == _renderRevision)
             {
                 ThermalImage = null;
                 PreviewError = "미리보기 생성 실패 · 사진을 다시 선택해 재시도";
-                AppLog.Write(error, "열화상 미리보기 생성 실패");
+                AppLog.Write(exception, "열화상 미리보기 생성 실패");
             }
         }
         finally
         {
-            // An older request finishing late must not clear the state of the newer one that
-            // replaced it.
+            // The shared fields are cleared only if no newer request has replaced this one.
+            // Otherwise this would turn off the newer request's rendering flag.
             if (ReferenceEquals(_previewCancellation, cancellation))
             {
                 _previewCancellation = null;
@@ -836,14 +891,32 @@ public sealed partial class PhotoViewModel : ObservableObject
         RefreshRender();
     }
 
+    /// <summary>
+    /// Sets one axis of the overlay alignment, clamped to the allowed range, and redraws.
+    /// </summary>
+    private void SetOverlayAlignment(double value, bool changeX)
+    {
+        var clamped = OverlayAlignmentOffsets.Clamp(value);
+        if ((changeX ? _overlayAlignmentX : _overlayAlignmentY) == clamped) return;
+        if (changeX) _overlayAlignmentX = clamped;
+        else _overlayAlignmentY = clamped;
+        NotifyOverlayAlignment();
+        RefreshRender();
+    }
+
     private void NotifyOverlayAlignment()
     {
-        foreach (var propertyName in new[]
+        foreach (var property in new[]
         {
-            nameof(OverlayAlignmentX), nameof(OverlayAlignmentY), nameof(OverlayAlignmentXText), nameof(OverlayAlignmentYText), nameof(OverlayAlignment), nameof(OverlayAlignmentText)
+            nameof(OverlayAlignmentX),
+            nameof(OverlayAlignmentY),
+            nameof(OverlayAlignmentXText),
+            nameof(OverlayAlignmentYText),
+            nameof(OverlayAlignment),
+            nameof(OverlayAlignmentText)
         })
         {
-            OnPropertyChanged(propertyName);
+            OnPropertyChanged(property);
         }
     }
 
@@ -1003,7 +1076,12 @@ public sealed partial class PhotoViewModel : ObservableObject
         value == "반전 오버레이" ? "invert" : "shade";
 
     /// <summary>
-    /// Keeps the result in 0..3 for negative input too: -1 gives 3, and 5 gives 1.
+    /// C# % keeps the sign of the dividend, so negative inputs are shifted up. For example, −1
+    /// gives 3 and 5 gives 1.
     /// </summary>
-    private static int NormalizeQuarterTurns(int value) => ((value % 4) + 4) % 4;
+    private static int NormalizeQuarterTurns(int value)
+    {
+        var normalized = value % 4;
+        return normalized < 0 ? normalized + 4 : normalized;
+    }
 }
