@@ -2,6 +2,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Windows.Media.Imaging;
 using System.Xml;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
@@ -177,7 +178,7 @@ public sealed partial class OpenXmlReportExporter
                 ReportOutputPlan.TryDeleteFile(stagingPath);
             }
 
-            var anySaved = SaveRadiometricImages(
+            var cancelled = SaveRadiometricImages(
                 photos,
                 preparedCompositePaths!,
                 preparationFailures!,
@@ -188,14 +189,13 @@ public sealed partial class OpenXmlReportExporter
                 progress,
                 cancellationToken);
 
-            // When no image was saved, progress is still completed.
-            if (!anySaved) progress?.Report(1.0);
+            if (!cancelled) progress?.Report(1);
             return new ReportExportResult(
                 plan.ReportPath,
                 plan.ImageFolder,
                 saved,
                 failures,
-                anySaved,
+                cancelled,
                 photos.Count - saved.Count - failures.Count);
         }
         catch (Exception exception) when (reportCommitted)
@@ -264,6 +264,9 @@ public sealed partial class OpenXmlReportExporter
             ["SP3"] = Spot(photo, 2),
             ["RESULT"] = photo.ResultText
         };
+        // A temperature fetched per photo, from its own region and date, replaces the typed one.
+        if (options.AmbientTemperatureForPhoto is { } ambient)
+            mapping["TEMP"] = ambient(photo)?.ToString("0.0", CultureInfo.InvariantCulture);
 
         // ToArray is needed because FillImageCell rewrites the cells during the loop. THERMAL is
         // checked first, so a cell with both tokens gets the thermal image.
@@ -285,53 +288,46 @@ public sealed partial class OpenXmlReportExporter
         ReadOnlyMemory<byte> coverBytes,
         IReadOnlyDictionary<string, string?> mapping)
     {
-        using var coverStream = new ClearableMemoryStream();
-        coverStream.Write(coverBytes.Span);
-        coverStream.Position = 0;
-        using var coverDocument = WordprocessingDocument.Open(coverStream, isEditable: false);
-        var coverMain = coverDocument.MainDocumentPart
+        using var stream = new ClearableMemoryStream();
+        stream.Write(coverBytes.Span);
+        stream.Position = 0;
+        using var cover = WordprocessingDocument.Open(stream, false);
+        var coverMain = cover.MainDocumentPart
             ?? throw new InvalidDataException("갑지 양식에 본문이 없습니다.");
         var targetMain = targetDocument.MainDocumentPart!;
         var coverBody = coverMain.Document?.Body
             ?? throw new InvalidDataException("갑지 양식 본문을 읽지 못했습니다.");
         var targetBody = targetMain.Document?.Body
             ?? throw new InvalidDataException("보고서 본문을 읽지 못했습니다.");
-        // The anchor is taken before inserting, so every cover block goes in front of the first
-        // report page, in cover order.
-        var firstReport = targetBody.ChildElements.FirstOrDefault(element => element is not SectionProperties);
-        var coverBlocks = coverBody.ChildElements
-            .Where(static element => element is not SectionProperties)
-            .Select(static element => element.CloneNode(true))
+        // Taken before insertion so all cover blocks land, in order, ahead of the first existing
+        // non-section element.
+        var insertionPoint = targetBody.ChildElements.FirstOrDefault(element => element is not SectionProperties);
+        var blocks = coverBody.ChildElements
+            .Where(element => element is not SectionProperties)
+            .Select(element => (OpenXmlElement)element.CloneNode(true))
             .ToList();
-        // Image relationship ids from the cover package have no meaning in the report package.
-        // Each image is copied once per source id, and the blips are repointed to the new ids.
-        CopyImageRelationships(coverMain, targetMain, coverBlocks);
-        foreach (var paragraph in coverBlocks.SelectMany(DescendantsAndSelf<Paragraph>))
+        // Cover images live in the cover package; their parts are copied and blip ids rewritten,
+        // or the pictures would point at relationships missing from the report.
+        CopyImageRelationships(coverMain, targetMain, blocks);
+        foreach (var paragraph in blocks.SelectMany(DescendantsAndSelf<Paragraph>))
             ReplaceTokens(paragraph, mapping, string.Empty);
 
-        var coverSection = coverBody.Elements<SectionProperties>().LastOrDefault()?
-            .CloneNode(true) as SectionProperties;
+        // A cover with its own section properties keeps its page setup by carrying them in a
+        // trailing paragraph, which also ends the cover's section. Without them, a page break
+        // separates the cover from the report.
+        var coverSection = ((SectionProperties?)coverBody.Elements<SectionProperties>().LastOrDefault()
+            ?.CloneNode(true));
         if (coverSection is not null)
         {
-            // A paragraph that carries the cover's section properties ends the cover section. The
-            // cover keeps its own page setup, and the report pages keep the body's final section.
-            var sectionBreakParagraph = new Paragraph(
-                new ParagraphProperties(coverSection));
-            coverBlocks.Add(sectionBreakParagraph);
+            var sectionParagraph = new Paragraph(new ParagraphProperties(coverSection));
+            blocks.Add(sectionParagraph);
         }
-        else
+        else blocks.Add(new Paragraph(new Run(new Break { Type = BreakValues.Page })));
+
+        foreach (var block in blocks)
         {
-            // If the cover has no section of its own, a page break still puts the report on a new
-            // page.
-            var cover = new Paragraph(new Run(new Break { Type = BreakValues.Page }));
-            coverBlocks.Add(cover);
-        }
-        foreach (var block in coverBlocks)
-        {
-            if (firstReport is not null)
-                targetBody.InsertBefore(block, firstReport);
-            else
-                targetBody.PrependChild(block);
+            if (insertionPoint is not null) targetBody.InsertBefore(block, insertionPoint);
+            else targetBody.PrependChild(block);
         }
     }
 
@@ -340,9 +336,9 @@ public sealed partial class OpenXmlReportExporter
         ReportExportOptions options)
     {
         // A photo without a grade counts as passed.
-        var passed = photos.Count(photo => EffectiveGrade(photo) == JudgementGrade.Normal);
-        var warnings = photos.Count(photo => EffectiveGrade(photo) == JudgementGrade.Warning);
-        var critical = photos.Count(photo => EffectiveGrade(photo) == JudgementGrade.Critical);
+        var passed = photos.Count(photo => EffectiveGrade(photo) == JudgementGrade.Pass);
+        var warnings = photos.Count(photo => EffectiveGrade(photo) == JudgementGrade.Caution);
+        var critical = photos.Count(photo => EffectiveGrade(photo) == JudgementGrade.Fail);
         // This is the percentage of photos that did not pass. With 3 photos and 1 passed it is
         // 66.666…, shown as "66.7".
         var ratio = photos.Count == 0 ? 0 : (photos.Count - passed) / (double)photos.Count * 100;
@@ -363,10 +359,10 @@ public sealed partial class OpenXmlReportExporter
     }
 
     /// <summary>
-    /// The default grade value means no grade was set, and it is treated as Normal.
+    /// The default grade value means no grade was set, and it is treated as Pass.
     /// </summary>
     internal static JudgementGrade EffectiveGrade(PhotoViewModel photo)
-        => photo.GradeValue != default ? photo.GradeValue : JudgementGrade.Normal;
+        => photo.GradeValue != default ? photo.GradeValue : JudgementGrade.Pass;
 
     private bool SaveRadiometricImages(
         IReadOnlyList<PhotoViewModel> photos,
@@ -715,12 +711,11 @@ public sealed partial class OpenXmlReportExporter
 
     private static (int Width, int Height) ImageSize(byte[] bytes)
     {
-        using var stream = new MemoryStream(bytes, writable: false);
-        var decoder = System.Windows.Media.Imaging.BitmapDecoder.Create(
-            stream,
-            System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat,
-            System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
-        // Dimensions are kept at 1 or more, so the aspect calculation never divides by zero.
+        using var stream = new MemoryStream(bytes, false);
+        var decoder = BitmapDecoder.Create(
+            stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+        // Dimensions are clamped to at least 1 so the aspect ratio calculation never divides by
+        // zero.
         return (Math.Max(1, decoder.Frames[0].PixelWidth), Math.Max(1, decoder.Frames[0].PixelHeight));
     }
 
@@ -739,7 +734,10 @@ public sealed partial class OpenXmlReportExporter
             : "계산 불가";
     }
 
-    private static string? NullIfEmpty(string? value)
+    /// <summary>
+    /// Blank or whitespace-only values become null so the page shows the placeholder text instead.
+    /// </summary>
+    private static string? NullIfEmpty(string value)
         => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
     [GeneratedRegex(
