@@ -58,15 +58,28 @@ public sealed class LicenseServerStandIn : IDisposable
             {
                 return;
             }
-            using var response = context.Response;
-            string code = context.Request.Url?.AbsolutePath.TrimEnd('/') == "/v2/license"
-                ? "license_not_found"
-                : "invalid_license";
-            byte[] body = Encoding.UTF8.GetBytes($"{{\"error\":\"{code}\"}}");
-            response.StatusCode = (int)HttpStatusCode.Forbidden;
-            response.ContentType = "application/json";
-            response.ContentLength64 = body.Length;
-            response.OutputStream.Write(body);
+            try
+            {
+                Refuse(context);
+            }
+            catch (Exception exception) when (exception is HttpListenerException or ObjectDisposedException
+                or IOException)
+            {
+                // A request the listener already answered (e.g. 411) or a client that went away.
+            }
         }
+    }
+
+    private static void Refuse(HttpListenerContext context)
+    {
+        using var response = context.Response;
+        string code = context.Request.Url?.AbsolutePath.TrimEnd('/') == "/v2/license"
+            ? "license_not_found"
+            : "invalid_license";
+        byte[] body = Encoding.UTF8.GetBytes($"{{\"error\":\"{code}\"}}");
+        response.StatusCode = (int)HttpStatusCode.Forbidden;
+        response.ContentType = "application/json";
+        response.ContentLength64 = body.Length;
+        response.OutputStream.Write(body);
     }
 }

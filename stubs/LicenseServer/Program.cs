@@ -1,4 +1,5 @@
 // Starts the licence server stand-in (see LicenseServerStandIn.cs): LicenseServer <port>.
+using System.Runtime.InteropServices;
 using AlraTia.Stubs.LicenseServer;
 
 if (args.Length != 1 || !int.TryParse(args[0], out int port) || port is < 1 or > 65535)
@@ -10,10 +11,13 @@ using var server = new LicenseServerStandIn();
 server.Start(port);
 Console.WriteLine($"Licence server stand-in on {server.Origin}: refuses every request. Ctrl+C stops it.");
 var stopped = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) =>
-{
-    e.Cancel = true;
-    stopped.TrySetResult();
-};
+using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
+using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);
 await stopped.Task;
 return 0;
+
+void Stop(PosixSignalContext context)
+{
+    context.Cancel = true;
+    stopped.TrySetResult();
+}
