@@ -16,15 +16,20 @@ public sealed class WeatherApiClient : IDisposable
         var request = new WeatherRequestPayload(LicenseProtocol.Version, LicenseProtocol.Product, licenseKey,
             device.DeviceId, device.PublicKeySpkiBase64, LicenseProtocol.NewNonce(), LicenseHttp.Now(),
             appVersion, query.Station, WeatherProtocol.DateText(query.Date));
-        byte[] body = await LicenseHttp.PostAsync(_http, "v2/weather", device.SignWeather(request),
-            code => new WeatherUnavailableException(code), cancellationToken).ConfigureAwait(false);
         try
         {
+            byte[] body = await LicenseHttp.PostAsync(_http, "v2/weather", device.SignWeather(request),
+                code => new WeatherUnavailableException(code), cancellationToken).ConfigureAwait(false);
             return LicenseProtocol.DeserializeStrict<WeatherResponsePayload>(body);
         }
         catch (System.Text.Json.JsonException)
         {
             throw new WeatherUnavailableException("invalid_response");
+        }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            // HttpClient's own timeout is a failure of the service, not a cancellation by the user.
+            throw new WeatherUnavailableException("timeout");
         }
     }
 
