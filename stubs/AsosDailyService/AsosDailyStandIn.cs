@@ -81,7 +81,14 @@ public sealed class AsosDailyStandIn : IDisposable
             }
             var body = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(Answer(context.Request.QueryString)));
             response.ContentType = "application/json;charset=UTF-8";
-            await response.OutputStream.WriteAsync(body).ConfigureAwait(false);
+            try
+            {
+                await response.OutputStream.WriteAsync(body).ConfigureAwait(false);
+            }
+            catch (Exception exception) when (exception is HttpListenerException or IOException)
+            {
+                // A client that went away ends its own request, not the service.
+            }
         }
     }
 
