@@ -2,6 +2,8 @@ using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
 using Microsoft.Win32;
 using AlraTia.App.Services;
 using AlraTia.App.ViewModels;
@@ -19,6 +21,7 @@ public partial class MainWindow : Window
     private readonly OnlineLicenseSession _session;
     private bool _closing;
     private bool _closeConfirmed;
+    private Point? _dragStart;
 
     public MainWindow(MainViewModel viewModel, OnlineLicenseSession session)
     {
@@ -72,7 +75,16 @@ public partial class MainWindow : Window
 
     private async void Window_OnDrop(object sender, DragEventArgs e)
     {
-        if (e.Data.GetData(DataFormats.FileDrop) is string[] paths)
+        if (e.Data.GetData(typeof(PhotoViewModel[])) is PhotoViewModel[] moving)
+        {
+            // Dropped on a row, the photos go before it; anywhere else, to the end of the list.
+            var target = e.OriginalSource is DependencyObject source
+                && ItemsControl.ContainerFromElement(PhotoList, source) is ListViewItem row
+                ? PhotoList.ItemContainerGenerator.IndexFromContainer(row)
+                : _viewModel.Photos.Count;
+            _viewModel.MovePhotos(moving, target);
+        }
+        else if (e.Data.GetData(DataFormats.FileDrop) is string[] paths)
         {
             await LoadPhotosAsync(paths.Where(File.Exists).ToArray());
         }
@@ -100,6 +112,41 @@ public partial class MainWindow : Window
             Show("사진 불러오기", "불러오지 못한 사진이 있습니다." + Environment.NewLine + Environment.NewLine + _viewModel.LastLoadSummary,
                 AppMessageDialogKind.Warning);
         }
+    }
+
+    private void PhotoList_OnPreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        // A press on a row, outside its name box, may start moving the selected photos.
+        _dragStart = e.OriginalSource is DependencyObject source
+            && ItemsControl.ContainerFromElement(PhotoList, source) is ListViewItem
+            && !IsInsideTextBox(source)
+            ? e.GetPosition(PhotoList)
+            : null;
+    }
+
+    private void PhotoList_OnPreviewMouseMove(object sender, MouseEventArgs e)
+    {
+        if (_dragStart is not { } start || e.LeftButton != MouseButtonState.Pressed || !_viewModel.IsIdle)
+        {
+            return;
+        }
+        var offset = e.GetPosition(PhotoList) - start;
+        if (Math.Abs(offset.X) < SystemParameters.MinimumHorizontalDragDistance
+            && Math.Abs(offset.Y) < SystemParameters.MinimumVerticalDragDistance)
+        {
+            return;
+        }
+        _dragStart = null;
+        DragDrop.DoDragDrop(PhotoList, new DataObject(typeof(PhotoViewModel[]), SelectedPhotos().ToArray()), DragDropEffects.Move);
+    }
+
+    private static bool IsInsideTextBox(DependencyObject? node)
+    {
+        for (; node is not null; node = node is Visual ? VisualTreeHelper.GetParent(node) : LogicalTreeHelper.GetParent(node))
+        {
+            if (node is TextBox) return true;
+        }
+        return false;
     }
 
     private void RemovePhotos_OnClick(object sender, RoutedEventArgs e)
@@ -225,7 +272,10 @@ public partial class MainWindow : Window
         }
         try
         {
-            await _viewModel.RunBusyAsync("양식 준비 중...", (_, token) => _session.PrepareTemplateAsync(template, token));
+            if (await _viewModel.RunBusyAsync("양식 준비 중...", (_, token) => _session.PrepareTemplateAsync(template, token)))
+            {
+                _viewModel.Status = "양식을 준비했습니다.";
+            }
         }
         catch (OperationCanceledException)
         {
