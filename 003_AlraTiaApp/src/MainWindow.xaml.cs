@@ -8,6 +8,7 @@ using Microsoft.Win32;
 using AlraTia.App.Services;
 using AlraTia.App.ViewModels;
 using MelleRel.Licensing;
+using MelleRel.Licensing.Templates;
 
 namespace AlraTia.App;
 
@@ -266,9 +267,18 @@ public partial class MainWindow : Window
     {
         // Only a selection the view model accepted is prepared, so this PC holds the template
         // before the report is saved.
-        if (_viewModel.SelectedTemplate is not { } template || !Equals(TemplateBox.SelectedItem, template))
+        if (TemplateBox.SelectedItem is not TemplateCatalogEntry template)
         {
             return;
+        }
+        if (!Equals(_viewModel.SelectedTemplate, template))
+        {
+            // The binding may not have handed the choice on yet; a refused choice is not prepared.
+            _viewModel.SelectedTemplate = template;
+            if (!Equals(_viewModel.SelectedTemplate, template))
+            {
+                return;
+            }
         }
         try
         {
@@ -465,7 +475,8 @@ public partial class MainWindow : Window
             _viewModel.SettingsWarning -= ViewModel_OnSettingsWarning;
             _viewModel.ReleaseResources();
             _closeConfirmed = true;
-            Close();
+            // Close cannot be called while this Closing call is still running.
+            _ = Dispatcher.InvokeAsync(Close);
         }
     }
 }
