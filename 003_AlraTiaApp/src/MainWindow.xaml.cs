@@ -214,10 +214,8 @@ public partial class MainWindow : Window
             Apply(shadowStrength, current.ShadowStrength, (photo, value) => photo.ShadowStrength = value);
         else if (sender == ScaleBarBox)
             Apply(ScaleBarBox.IsChecked == true, current.PreviewScaleBar, (photo, value) => photo.PreviewScaleBar = value);
-        else if (sender == AlignmentXSlider)
-            Apply(AlignmentXSlider.Value, current.OverlayAlignmentX, (photo, value) => photo.OverlayAlignmentX = value);
-        else if (sender == AlignmentYSlider)
-            Apply(AlignmentYSlider.Value, current.OverlayAlignmentY, (photo, value) => photo.OverlayAlignmentY = value);
+        else if (sender == AlignmentSlider)
+            Apply(AlignmentSlider.Value, current.OverlayAlignment, (photo, value) => photo.OverlayAlignment = value);
 
         void Apply<T>(T value, T currentValue, Action<PhotoViewModel, T> change)
         {
