@@ -42,9 +42,7 @@ public sealed class WeatherService
             throw new WeatherUnavailableException("not_collected");
         }
         var day = date.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
-        // data.go.kr hands out each key twice, URL-encoded and plain; only the plain one is escaped.
-        var key = apiKey.Trim();
-        var query = $"?ServiceKey={(key.Contains('%') ? key : Uri.EscapeDataString(key))}&pageNo=1&numOfRows=10&dataType=JSON"
+        var query = $"?ServiceKey={Uri.EscapeDataString(apiKey.Trim())}&pageNo=1&numOfRows=10&dataType=JSON"
             + $"&dataCd=ASOS&dateCd=DAY&startDt={day}&endDt={day}&stnIds={stationId}";
         using var response = await Http.GetAsync(new Uri(ServiceOrigin, DailyDataPath + query), cancellationToken);
         if (response.StatusCode == HttpStatusCode.TooManyRequests)
