@@ -44,7 +44,7 @@ public sealed class WeatherService
         var day = date.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
         var query = $"?ServiceKey={Uri.EscapeDataString(apiKey.Trim())}&pageNo=1&numOfRows=10&dataType=JSON"
             + $"&dataCd=ASOS&dateCd=DAY&startDt={day}&endDt={day}&stnIds={stationId}";
-        using var response = await Http.GetAsync(new Uri(ServiceOrigin, DailyDataPath + query), cancellationToken);
+        using var response = await GetAsync(new Uri(ServiceOrigin, DailyDataPath + query), cancellationToken);
         if (response.StatusCode == HttpStatusCode.TooManyRequests)
         {
             throw new WeatherUnavailableException("upstream_rate_limited");
@@ -82,6 +82,19 @@ public sealed class WeatherService
             }
         }
         throw new WeatherUnavailableException("not_available");
+    }
+
+    private static async Task<HttpResponseMessage> GetAsync(Uri address, CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await Http.GetAsync(address, cancellationToken);
+        }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            // HttpClient's own timeout is a failure of the service, not a cancellation by the user.
+            throw new WeatherUnavailableException("timeout");
+        }
     }
 
     /// <summary>
