@@ -98,12 +98,10 @@ public sealed class WeatherService
     }
 
     /// <summary>
-    /// The service sends every value as text; a number is accepted too.
+    /// The service sends every value as text.
     /// </summary>
     private static string? Text(JsonElement item, string name) =>
-        item.TryGetProperty(name, out var value) && value.ValueKind is JsonValueKind.String or JsonValueKind.Number
-            ? value.ValueKind == JsonValueKind.String ? value.GetString()?.Trim() : value.GetRawText()
-            : null;
+        item.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()?.Trim() : null;
 
     private static double? Number(JsonElement item, string name) =>
         double.TryParse(Text(item, name), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && double.IsFinite(value)
