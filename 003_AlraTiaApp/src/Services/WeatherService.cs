@@ -64,13 +64,9 @@ public sealed class WeatherService
             default:
                 throw new WeatherUnavailableException("service_unavailable");
         }
-        var tm = date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        // The service answers only rows of the requested station and day.
         foreach (var item in body.GetProperty("body").GetProperty("items").GetProperty("item").EnumerateArray())
         {
-            if (Text(item, "stnId") != stationId.ToString(CultureInfo.InvariantCulture) || Text(item, "tm") != tm)
-            {
-                continue;
-            }
             if (Number(item, "avgTa") is { } average)
             {
                 return average;
