@@ -9,4 +9,4 @@ public enum ReportImageFormat
 /// <summary>
 /// How the report's thermal and real images are encoded. A null options value means PNG.
 /// </summary>
-public sealed record ReportImageEncodingOptions(ReportImageFormat Format, int JpegQualityLevel = 90);
+public sealed record ReportImageEncodingOptions(ReportImageFormat Format);

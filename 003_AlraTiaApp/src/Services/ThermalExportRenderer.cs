@@ -19,7 +19,7 @@ public static class ThermalExportRenderer
     /// The thermal image is enlarged to this long edge; a larger real image is shrunk to it.
     /// </summary>
     private const int ExportLongEdge = 1280;
-    private const int CompositeJpegQuality = 95;
+    private const int JpegQuality = 95;
 
     public static byte[] RenderThermalPng(PhotoViewModel photo) => EncodePng(RenderThermal(photo));
 
@@ -28,7 +28,7 @@ public static class ThermalExportRenderer
     /// is encoded as it is instead of being rendered again.
     /// </summary>
     public static byte[] RenderCompositeJpeg(PhotoViewModel photo, BitmapSource? reusableComposite = null) =>
-        EncodeJpeg(reusableComposite ?? RenderThermal(photo), CompositeJpegQuality);
+        EncodeJpeg(reusableComposite ?? RenderThermal(photo));
 
     /// <summary>
     /// Null when the photo has no real image.
@@ -140,7 +140,7 @@ public static class ThermalExportRenderer
 
     private static ReportImage Encode(BitmapSource image, ReportImageEncodingOptions? encoding) =>
         encoding?.Format == ReportImageFormat.Jpeg
-            ? new ReportImage(EncodeJpeg(image, encoding.JpegQualityLevel), ReportImageFormat.Jpeg)
+            ? new ReportImage(EncodeJpeg(image), ReportImageFormat.Jpeg)
             : new ReportImage(EncodePng(image), ReportImageFormat.Png);
 
     private static byte[] EncodePng(BitmapSource image)
@@ -153,11 +153,11 @@ public static class ThermalExportRenderer
     /// <summary>
     /// JPEG has no alpha, so the image is converted to 24-bit colour first.
     /// </summary>
-    private static byte[] EncodeJpeg(BitmapSource image, int quality)
+    private static byte[] EncodeJpeg(BitmapSource image)
     {
         var opaque = new FormatConvertedBitmap(image, PixelFormats.Bgr24, null, 0);
         opaque.Freeze();
-        var encoder = new JpegBitmapEncoder { QualityLevel = Math.Clamp(quality, 1, 100) };
+        var encoder = new JpegBitmapEncoder { QualityLevel = JpegQuality };
         encoder.Frames.Add(BitmapFrame.Create(opaque));
         return Save(encoder);
     }
