@@ -61,7 +61,7 @@ public sealed class LicenseApiClient : IDisposable
         {
             throw new LicenseApiException("template_unavailable");
         }
-        byte[] package = await DownloadAsync(location, cancellationToken).ConfigureAwait(false);
+        byte[] package = await DownloadAsync(_http, location, cancellationToken).ConfigureAwait(false);
         return new TemplateAuthorization(answer, entry, package);
     }
 
@@ -101,9 +101,6 @@ public sealed class LicenseApiClient : IDisposable
         _http.Dispose();
         _licenseKey.Dispose();
     }
-
-    private Task<byte[]> DownloadAsync(Uri location, CancellationToken cancellationToken)
-        => DownloadAsync(_http, location, cancellationToken);
 
     private static async Task<byte[]> DownloadAsync(HttpClient http, Uri location, CancellationToken cancellationToken)
     {

@@ -8,7 +8,4 @@ public sealed record TemplateCatalogEntry(
     string PackageId,
     string Version,
     string PackageSha256,
-    string DisplayName)
-{
-    public override string ToString() => DisplayName;
-}
+    string DisplayName);
