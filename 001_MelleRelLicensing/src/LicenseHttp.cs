@@ -95,8 +95,7 @@ internal static class LicenseHttp
             if (document.RootElement.ValueKind == JsonValueKind.Object
                 && document.RootElement.TryGetProperty("error", out var error)
                 && error.ValueKind == JsonValueKind.String
-                && error.GetString() is { Length: > 0 and <= 64 } code
-                && code.All(c => char.IsAsciiLetterLower(c) || char.IsAsciiDigit(c) || c == '_'))
+                && error.GetString() is { Length: > 0 } code)
             {
                 return code;
             }

@@ -20,7 +20,6 @@ internal sealed record TemplatePackageManifest(
 public sealed class VerifiedTemplateContent
 {
     public const int MaximumPackageBytes = 16 * 1024 * 1024;
-    private const int MaximumDocumentBytes = 8 * 1024 * 1024;
 
     private VerifiedTemplateContent(byte[] report, byte[] cover)
     {
@@ -45,17 +44,17 @@ public sealed class VerifiedTemplateContent
     {
         ArgumentNullException.ThrowIfNull(package);
         ArgumentNullException.ThrowIfNull(entry);
-        if (package.Length > MaximumPackageBytes || Sha256(package) != entry.PackageSha256)
+        if (Sha256(package) != entry.PackageSha256)
             throw new CryptographicException("The template package does not match its catalog entry.");
         using var publisher = LicenseProtocol.ImportPublicKey(packagePublicKeySpki);
         try
         {
             using var zip = new ZipArchive(new MemoryStream(package, writable: false), ZipArchiveMode.Read);
             var envelope = LicenseProtocol.DeserializeStrict<SignedEnvelope>(
-                Read(zip, "manifest.json", LicenseProtocol.MaximumEnvelopeBytes));
+                Read(zip, "manifest.json"));
             var manifest = LicenseProtocol.Verify<TemplatePackageManifest>(envelope, publisher);
-            byte[] report = Read(zip, "report.docx", MaximumDocumentBytes);
-            byte[] cover = Read(zip, "cover.docx", MaximumDocumentBytes);
+            byte[] report = Read(zip, "report.docx");
+            byte[] cover = Read(zip, "cover.docx");
             if (manifest.PackageId != entry.PackageId || manifest.Version != entry.Version
                 || Sha256(report) != manifest.ReportSha256 || Sha256(cover) != manifest.CoverSha256)
             {
@@ -72,22 +71,13 @@ public sealed class VerifiedTemplateContent
 
     private static string Sha256(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
 
-    private static byte[] Read(ZipArchive zip, string name, int maximumBytes)
+    private static byte[] Read(ZipArchive zip, string name)
     {
-        var entry = zip.GetEntry(name);
-        if (entry is null || entry.Length > maximumBytes)
-            throw new InvalidDataException($"Template package entry {name} is missing or too large.");
+        var entry = zip.GetEntry(name)
+            ?? throw new InvalidDataException($"Template package entry {name} is missing.");
         using var stream = entry.Open();
         using var buffer = new MemoryStream();
-        // The declared length is not trusted: reading stops at the cap.
-        var chunk = new byte[16384];
-        int read;
-        while ((read = stream.Read(chunk)) > 0)
-        {
-            if (buffer.Length + read > maximumBytes)
-                throw new InvalidDataException($"Template package entry {name} is too large.");
-            buffer.Write(chunk, 0, read);
-        }
+        stream.CopyTo(buffer);
         return buffer.ToArray();
     }
 }
