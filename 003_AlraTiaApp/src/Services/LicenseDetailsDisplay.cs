@@ -33,7 +33,7 @@ public sealed record LicenseDetailsDisplay(
         string transfer = profile.TransferCooldownDays > 0
             ? $"다른 PC로 이전은 최초 등록 또는 마지막 이전 후 {profile.TransferCooldownDays}일이 지나면 가능합니다."
             : "PC 이전에 대기 기간이 없습니다.";
-        if (LicenseAccessProfiles.IsIndefinite(details.PlanId, details.Segment, paidThrough, details.AutoRenew))
+        if (profile.IsPerpetual)
         {
             return new LicenseDetailsDisplay(
                 true,
