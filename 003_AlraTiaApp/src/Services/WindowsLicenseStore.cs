@@ -15,17 +15,10 @@ internal sealed class WindowsLicenseStore
 {
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("MelleRel.LicenseState.v1");
 
-    public WindowsLicenseStore()
-        : this(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            AwsPreviewBuildProfile.StorageNamespace,
-            "license.dat"))
-    {
-    }
-
-    public WindowsLicenseStore(string storagePath) => StoragePath = storagePath;
-
-    public string StoragePath { get; }
+    public string StoragePath { get; } = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        AwsPreviewBuildProfile.StorageNamespace,
+        "license.dat");
 
     /// <summary>
     /// Calls create only when nothing is stored, and saves what it returns. The returned key array
