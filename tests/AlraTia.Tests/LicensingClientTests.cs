@@ -37,10 +37,12 @@ public class LicensingClientTests
         key.Dispose();
     }
 
-    [Fact]
-    public async Task AnAnswerNotSignedByTheLicenseKeyIsRefused()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task AnAnswerIsRefusedUnlessTheLicenseKeySignsItForThisRequest(bool forged)
     {
-        // The answer echoes the request in every field; only its signer is wrong.
+        // The answer echoes the request in every field but one: its signer, or its nonce.
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var origin = new Uri($"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/");
@@ -49,6 +51,7 @@ public class LicensingClientTests
         listener.Prefixes.Add(origin.ToString());
         listener.Start();
         using var forger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        string licenseSpki = NewKeySpki(out var key);
         var answering = Task.Run(async () =>
         {
             var context = await listener.GetContextAsync();
@@ -56,13 +59,13 @@ public class LicensingClientTests
             var request = LicenseProtocol.DeserializeStrict<LicenseRequestPayload>(
                 LicenseProtocol.DecodeBase64Url(envelope.Payload, LicenseProtocol.MaximumPayloadBytes));
             var answer = new LicenseResponsePayload(request.ProtocolVersion, request.Product, "L-1", request.DeviceId,
-                request.Nonce, request.IssuedAt, 90, "personal_annual", "personal",
+                forged ? request.Nonce : LicenseProtocol.NewNonce(), request.IssuedAt, 90, "personal_annual", "personal",
                 DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeSeconds(), true);
-            JsonSerializer.Serialize(context.Response.OutputStream, LicenseProtocol.Sign(answer, forger), LicenseProtocol.JsonOptions);
+            JsonSerializer.Serialize(context.Response.OutputStream, LicenseProtocol.Sign(answer, forged ? forger : key), LicenseProtocol.JsonOptions);
             context.Response.Close();
         });
         using var device = DeviceCredential.Create();
-        using var client = new LicenseApiClient(origin, NewKeySpki(out var key));
+        using var client = new LicenseApiClient(origin, licenseSpki);
 
         await Assert.ThrowsAsync<CryptographicException>(() => client.ActivateAsync("KEY-1", device, "1.0", default));
         await answering.WaitAsync(TimeSpan.FromSeconds(10));
