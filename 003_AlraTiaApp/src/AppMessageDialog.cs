@@ -15,7 +15,7 @@ public static class AppMessageDialog
     /// without an answer.
     /// </summary>
     public static AppMessageDialogResult Show(
-        Window? owner, string title, string message, AppMessageDialogKind kind)
+        Window owner, string title, string message, AppMessageDialogKind kind)
     {
         var (buttons, image) = kind switch
         {
@@ -24,13 +24,10 @@ public static class AppMessageDialog
             AppMessageDialogKind.Confirmation => (MessageBoxButton.OKCancel, MessageBoxImage.Question),
             _ => (MessageBoxButton.OK, MessageBoxImage.Information)
         };
-        MessageBoxResult result = owner is null
-            ? MessageBox.Show(message, title, buttons, image)
-            : MessageBox.Show(owner, message, title, buttons, image);
-        return result switch
+        return MessageBox.Show(owner, message, title, buttons, image) switch
         {
-            MessageBoxResult.OK or MessageBoxResult.Yes => AppMessageDialogResult.Confirmed,
-            MessageBoxResult.Cancel or MessageBoxResult.No => AppMessageDialogResult.Cancelled,
+            MessageBoxResult.OK => AppMessageDialogResult.Confirmed,
+            MessageBoxResult.Cancel => AppMessageDialogResult.Cancelled,
             _ => AppMessageDialogResult.None
         };
     }
