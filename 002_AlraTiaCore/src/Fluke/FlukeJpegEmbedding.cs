@@ -107,7 +107,7 @@ public static class FlukeJpegEmbedding
         return true;
     }
 
-    internal static IEnumerable<(byte Marker, int PayloadOffset, int PayloadLength)> JpegSegments(ReadOnlySpan<byte> jpeg)
+    public static IEnumerable<(byte Marker, int PayloadOffset, int PayloadLength)> JpegSegments(ReadOnlySpan<byte> jpeg)
     {
         List<(byte, int, int)> segments = new();
         // Input that is not a JPEG yields no segments, so TryExtract returns false.

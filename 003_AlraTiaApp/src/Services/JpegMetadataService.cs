@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text.Json;
 using AlraTia.Core.Domain;
+using AlraTia.Core.Fluke;
 
 namespace AlraTia.App.Services;
 
@@ -23,7 +24,7 @@ public static class JpegMetadataService
     /// <summary>
     /// Never throws. Returns null when the file holds no record (or cannot be read), and a record
     /// with IsUnreadable set when it holds one that cannot be read. standardJpegMetadataSupported
-    /// tells whether the file's JPEG header segments could be walked cleanly.
+    /// tells whether the file is a JPEG.
     /// </summary>
     public static AlraTiaMetadata? Read(string path, out bool standardJpegMetadataSupported)
     {
@@ -43,11 +44,11 @@ public static class JpegMetadataService
 
     public static AlraTiaMetadata? Read(ReadOnlySpan<byte> jpeg, out bool standardJpegMetadataSupported)
     {
-        standardJpegMetadataSupported = TryReadHeader(jpeg, out var segments);
-        foreach (var segment in segments)
+        standardJpegMetadataSupported = jpeg is [0xFF, 0xD8, ..];
+        foreach (var (marker, offset, length) in FlukeJpegEmbedding.JpegSegments(jpeg))
         {
-            var payload = jpeg[segment.PayloadStart..segment.End];
-            if (segment.Marker != Marker || !payload.StartsWith(Signature)) continue;
+            var payload = jpeg.Slice(offset, length);
+            if (marker != Marker || !payload.StartsWith(Signature)) continue;
             try
             {
                 return JsonSerializer.Deserialize<AlraTiaMetadata>(payload[Signature.Length..], Options)
@@ -109,15 +110,10 @@ public static class JpegMetadataService
     /// <summary>
     /// Returns a copy of the JPEG with the record in its own segment, after the leading APPn
     /// segments (JFIF, EXIF), preceded by the carried segments (complete segments from FF, such as
-    /// the source's FLIR APP1 segments or FlukeJpegEmbedding.CreateSegments). A record already in
-    /// the JPEG is replaced. Throws InvalidDataException when the JPEG header cannot be walked.
+    /// the source's FLIR APP1 segments or FlukeJpegEmbedding.CreateSegments).
     /// </summary>
     public static byte[] Write(byte[] jpeg, AlraTiaMetadata metadata, IReadOnlyList<byte[]>? carriedSegments = null)
     {
-        if (!TryReadHeader(jpeg, out var segments))
-        {
-            throw new InvalidDataException("편집 정보를 넣을 JPEG 구조를 읽지 못했습니다.");
-        }
         var json = JsonSerializer.SerializeToUtf8Bytes(metadata, Options);
         // The length field counts itself and the payload, and holds at most 65,535.
         int length = 2 + Signature.Length + json.Length;
@@ -127,17 +123,14 @@ public static class JpegMetadataService
         }
 
         int insert = 2;
-        foreach (var segment in segments)
+        foreach (var (marker, offset, payloadLength) in FlukeJpegEmbedding.JpegSegments(jpeg))
         {
-            if (segment.Marker is < 0xE0 or > 0xEF) break;
-            insert = segment.End;
+            if (marker is < 0xE0 or > 0xEF) break;
+            insert = offset + payloadLength;
         }
-        var replaced = segments
-            .Where(segment => segment.Marker == Marker && jpeg.AsSpan(segment.PayloadStart).StartsWith(Signature))
-            .ToList();
 
         using var output = new MemoryStream(jpeg.Length + length + 2);
-        CopySkipping(output, jpeg, 0, insert, replaced);
+        output.Write(jpeg, 0, insert);
         foreach (var carried in carriedSegments ?? [])
         {
             output.Write(carried);
@@ -145,58 +138,15 @@ public static class JpegMetadataService
         output.Write([0xFF, Marker, (byte)(length >> 8), (byte)length]);
         output.Write(Signature);
         output.Write(json);
-        CopySkipping(output, jpeg, insert, jpeg.Length, replaced);
+        output.Write(jpeg, insert, jpeg.Length - insert);
         return output.ToArray();
     }
 
     /// <summary>The FLIR APP1 segments of a JPEG, each complete from its FF marker, in file order.</summary>
-    public static IReadOnlyList<byte[]> FlirSegments(byte[] jpeg)
-    {
-        TryReadHeader(jpeg, out var segments);
-        return segments
-            .Where(segment => segment.Marker == 0xE1 && jpeg.AsSpan(segment.PayloadStart, segment.End - segment.PayloadStart).StartsWith("FLIR\0"u8))
-            .Select(segment => (byte[])[0xFF, 0xE1, .. jpeg.AsSpan(segment.PayloadStart - 2, segment.End - segment.PayloadStart + 2)])
+    public static IReadOnlyList<byte[]> FlirSegments(byte[] jpeg) =>
+        FlukeJpegEmbedding.JpegSegments(jpeg)
+            .Where(segment => segment.Marker == 0xE1
+                && jpeg.AsSpan(segment.PayloadOffset, segment.PayloadLength).StartsWith("FLIR\0"u8))
+            .Select(segment => jpeg[(segment.PayloadOffset - 4)..(segment.PayloadOffset + segment.PayloadLength)])
             .ToArray();
-    }
-
-    private static void CopySkipping(MemoryStream output, byte[] jpeg, int from, int to, List<Segment> skipped)
-    {
-        foreach (var segment in skipped)
-        {
-            if (segment.Start < from || segment.Start >= to) continue;
-            output.Write(jpeg, from, segment.Start - from);
-            from = segment.End;
-        }
-        output.Write(jpeg, from, to - from);
-    }
-
-    private readonly record struct Segment(byte Marker, int Start, int PayloadStart, int End);
-
-    /// <summary>
-    /// Walks the segments from SOI up to SOS or EOI. True when the walk reaches one of them; false
-    /// for data that is not a JPEG or whose segment chain is broken (the segments before the
-    /// break are still listed).
-    /// </summary>
-    private static bool TryReadHeader(ReadOnlySpan<byte> jpeg, out List<Segment> segments)
-    {
-        segments = new List<Segment>();
-        if (jpeg.Length < 4 || jpeg[0] != 0xFF || jpeg[1] != 0xD8) return false;
-        int position = 2;
-        while (position < jpeg.Length && jpeg[position] == 0xFF)
-        {
-            int start = position;
-            while (position < jpeg.Length && jpeg[position] == 0xFF) position++;
-            if (position >= jpeg.Length) return false;
-            byte marker = jpeg[position++];
-            if (marker is 0xD9 or 0xDA) return true;
-            // TEM and restart markers carry no length field.
-            if (marker == 0x01 || marker is >= 0xD0 and <= 0xD7) continue;
-            if (position + 2 > jpeg.Length) return false;
-            int length = (jpeg[position] << 8) | jpeg[position + 1];
-            if (length < 2 || position + length > jpeg.Length) return false;
-            segments.Add(new Segment(marker, start, position + 2, position + length));
-            position += length;
-        }
-        return false;
-    }
 }
