@@ -2,8 +2,6 @@ using System.Text;
 using System.Text.Json;
 using AlraTia.App.Services;
 using AlraTia.Core.Domain;
-using AlraTia.Core.Fluke;
-using AlraTia.Core.Services;
 
 namespace AlraTia.Tests;
 
@@ -60,28 +58,23 @@ public class PhotoLoadingTests
     }
 
     [Fact]
-    public void SavedEditsReadBackFromTheJpegBesideTheCarriedThermalData()
+    public void SavedEditsReadBackFromTheJpeg()
     {
         var region = JsonDocument.Parse("""{"schemaVersion":1,"regionCode":"x"}""").RootElement;
         var saved = JpegMetadataService.CreateMetadata("고객", "대상", [new(1, 2), new(3, 4)], new ThermalBox(1, 1, 5, 6), 3,
             "흑백", "hist", true, 0.4, "thin", false, 0, "shade", orientationNormalized: true, overlayAlignment: 0,
             overlayAlignmentX: 0.1, overlayAlignmentY: -0.2, previewScaleBar: true, weatherRegion: region, gradeSelection: "fail");
-        var path = TempJpeg(JpegMetadataService.Write(TinyJpeg(), saved, FlukeJpegEmbedding.CreateSegments([1, 2, 3])));
+        var path = TempJpeg(JpegMetadataService.Write(TinyJpeg(), saved));
         try
         {
-            var read = JpegMetadataService.Read(path, out var supported);
+            var read = JpegMetadataService.Read(path, out _);
 
-            Assert.True(supported);
             Assert.NotNull(read);
             Assert.False(read.IsUnreadable);
             Assert.Equal([[1, 2], [3, 4]], read.Spots);
             Assert.Equal([1, 1, 5, 6], read.Box);
             Assert.Equal((3, "흑백", "fail", "고객", 0.1), (read.Rotation, read.Palette, read.GradeSelection, read.Location, read.OverlayAlignmentX));
             Assert.Equal(region.GetRawText(), read.WeatherRegion?.GetRawText());
-            // The carried Fluke data still marks the saved file as a Fluke thermal photo.
-            Assert.Equal(ThermalFileKind.FlukeEditedJpeg, ThermalFileDetector.Detect(path));
-            Assert.True(FlukeJpegEmbedding.TryExtract(File.ReadAllBytes(path), out var is2));
-            Assert.Equal([1, 2, 3], is2);
         }
         finally
         {

@@ -12,32 +12,39 @@ public sealed class ReportExportTests : IDisposable
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
     [Fact]
-    public void RadiometricImageWriterSavesAFlukeSourceAsAnEditedJpegThatLoadsAgain()
+    public void RadiometricImageWriterSavesFlukeAndFlirSourcesAsImagesThatLoadAgain()
     {
         // A ZIP signature makes the file an IS2 to the detector; its size needs two carrier segments.
         var is2 = new byte[100_000];
         new Random(7).NextBytes(is2);
         "PK\x03\x04"u8.CopyTo(is2);
-        var source = Path.Combine(_root, "IR_0001.is2");
-        File.WriteAllBytes(source, is2);
+        var fluke = Path.Combine(_root, "IR_0001.is2");
+        File.WriteAllBytes(fluke, is2);
+        byte[] flirSegment = [0xFF, 0xE1, 0, 9, .. "FLIR\0"u8, 1, 2];
+        var flir = Path.Combine(_root, "FLIR0002.jpg");
+        File.WriteAllBytes(flir, [0xFF, 0xD8, .. flirSegment, 0xFF, 0xDA, 0, 2, 0x11, 0xFF, 0xD9]);
         var composite = Path.Combine(_root, "000000.jpg");
         File.WriteAllBytes(composite, [0xFF, 0xD8, 0xFF, 0xE0, 0, 4, 0x4A, 0x46, 0xFF, 0xDA, 0, 2, 0x11, 0xFF, 0xD9]);
-        var plan = ReportOutputPlan.Create(Path.Combine(_root, "out", "보고서.docx"), [source]);
+        var plan = ReportOutputPlan.Create(Path.Combine(_root, "out", "보고서.docx"), [fluke, flir]);
         plan.PrepareDestination();
         var saved = new List<string>();
         var failures = new List<string>();
 
         var cancelled = RadiometricImageWriter.Write(
-            [new RadiometricImageJob(source, "IR_0001.is2", composite, null, () => new AlraTiaMetadata { Target = "변압기 A" })],
+            [new RadiometricImageJob(fluke, "IR_0001.is2", composite, null, () => new AlraTiaMetadata { Target = "변압기 A" }),
+             new RadiometricImageJob(flir, "FLIR0002.jpg", composite, null, () => new AlraTiaMetadata { Target = "변압기 B" })],
             plan, saved, failures, null, CancellationToken.None);
 
         Assert.False(cancelled);
         Assert.Empty(failures);
-        var image = Assert.Single(saved);
-        Assert.Equal(ThermalFileKind.FlukeEditedJpeg, ThermalFileDetector.Detect(image));
-        Assert.True(FlukeJpegEmbedding.TryExtract(File.ReadAllBytes(image), out var extracted));
+        Assert.Equal(2, saved.Count);
+        Assert.Equal(ThermalFileKind.FlukeEditedJpeg, ThermalFileDetector.Detect(saved[0]));
+        Assert.True(FlukeJpegEmbedding.TryExtract(File.ReadAllBytes(saved[0]), out var extracted));
         Assert.Equal(is2, extracted);
-        Assert.Equal("변압기 A", JpegMetadataService.Read(image, out _)?.Target);
+        Assert.Equal("변압기 A", JpegMetadataService.Read(saved[0], out _)?.Target);
+        Assert.Equal(ThermalFileKind.FlirJpeg, ThermalFileDetector.Detect(saved[1]));
+        Assert.True(File.ReadAllBytes(saved[1]).AsSpan().IndexOf(flirSegment) > 0);
+        Assert.Equal("변압기 B", JpegMetadataService.Read(saved[1], out _)?.Target);
     }
 
     [Fact]
