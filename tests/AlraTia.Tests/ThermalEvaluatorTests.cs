@@ -27,5 +27,7 @@ public class ThermalEvaluatorTests
 
         Assert.Equal(JudgementGrade.Unjudged, evaluation.Grade);
         Assert.Equal(new BoxTemperatureStats(30.0, 20.0, 25.0), evaluation.Box);
+        // The difference is taken between the displayed values: 30.25 shows as 30.3.
+        Assert.Equal(10.3, new BoxTemperatureStats(30.25, 20.0, 25.0).Difference);
     }
 }
