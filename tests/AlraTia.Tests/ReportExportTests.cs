@@ -21,8 +21,10 @@ public sealed class ReportExportTests : IDisposable
         var fluke = Path.Combine(_root, "IR_0001.is2");
         File.WriteAllBytes(fluke, is2);
         byte[] flirSegment = [0xFF, 0xE1, 0, 9, .. "FLIR\0"u8, 1, 2];
+        // The EXIF segment holds the orientation that the saved rotation counts from.
+        byte[] exifSegment = [0xFF, 0xE1, 0, 10, .. "Exif\0\0"u8, 6, 0];
         var flir = Path.Combine(_root, "FLIR0002.jpg");
-        File.WriteAllBytes(flir, [0xFF, 0xD8, .. flirSegment, 0xFF, 0xDA, 0, 2, 0x11, 0xFF, 0xD9]);
+        File.WriteAllBytes(flir, [0xFF, 0xD8, .. exifSegment, .. flirSegment, 0xFF, 0xDA, 0, 2, 0x11, 0xFF, 0xD9]);
         var composite = Path.Combine(_root, "000000.jpg");
         File.WriteAllBytes(composite, [0xFF, 0xD8, 0xFF, 0xE0, 0, 4, 0x4A, 0x46, 0xFF, 0xDA, 0, 2, 0x11, 0xFF, 0xD9]);
         var plan = ReportOutputPlan.Create(Path.Combine(_root, "out", "보고서.docx"), [fluke, flir]);
@@ -44,6 +46,7 @@ public sealed class ReportExportTests : IDisposable
         Assert.Equal("변압기 A", JpegMetadataService.Read(saved[0], out _)?.Target);
         Assert.Equal(ThermalFileKind.FlirJpeg, ThermalFileDetector.Detect(saved[1]));
         Assert.True(File.ReadAllBytes(saved[1]).AsSpan().IndexOf(flirSegment) > 0);
+        Assert.True(File.ReadAllBytes(saved[1]).AsSpan().IndexOf(exifSegment) > 0);
         Assert.Equal("변압기 B", JpegMetadataService.Read(saved[1], out _)?.Target);
     }
 

@@ -142,11 +142,15 @@ public static class JpegMetadataService
         return output.ToArray();
     }
 
-    /// <summary>The FLIR APP1 segments of a JPEG, each complete from its FF marker, in file order.</summary>
+    /// <summary>
+    /// The EXIF and FLIR APP1 segments of a JPEG, each complete from its FF marker, in file order.
+    /// EXIF carries the source's orientation, which a normalized record's rotation counts from.
+    /// </summary>
     public static IReadOnlyList<byte[]> FlirSegments(byte[] jpeg) =>
         FlukeJpegEmbedding.JpegSegments(jpeg)
             .Where(segment => segment.Marker == 0xE1
-                && jpeg.AsSpan(segment.PayloadOffset, segment.PayloadLength).StartsWith("FLIR\0"u8))
+                && (jpeg.AsSpan(segment.PayloadOffset, segment.PayloadLength).StartsWith("FLIR\0"u8)
+                    || jpeg.AsSpan(segment.PayloadOffset, segment.PayloadLength).StartsWith("Exif\0\0"u8)))
             .Select(segment => jpeg[(segment.PayloadOffset - 4)..(segment.PayloadOffset + segment.PayloadLength)])
             .ToArray();
 }

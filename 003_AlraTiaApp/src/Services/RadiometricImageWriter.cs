@@ -79,7 +79,7 @@ public static class RadiometricImageWriter
 
     /// <summary>
     /// The source's measurement data as complete JPEG segments: a Fluke IS2 (or the one carried in
-    /// an edited JPEG) in carrier segments, or the FLIR APP1 segments.
+    /// an edited JPEG) in carrier segments, or the FLIR APP1 segments with the source's EXIF.
     /// </summary>
     private static IReadOnlyList<byte[]> RadiometricSegments(string sourcePath)
     {
