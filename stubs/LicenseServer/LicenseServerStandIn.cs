@@ -73,12 +73,16 @@ public sealed class LicenseServerStandIn : IDisposable
     private static void Refuse(HttpListenerContext context)
     {
         using var response = context.Response;
+        // The request is read whole and the connection closed with the answer: the listener may drop a
+        // kept-alive connection that the client posts its next request on, which then gets no answer.
+        context.Request.InputStream.CopyTo(Stream.Null);
         string code = context.Request.Url?.AbsolutePath.TrimEnd('/') == "/v2/license"
             ? "license_not_found"
             : "invalid_license";
         byte[] body = Encoding.UTF8.GetBytes($"{{\"error\":\"{code}\"}}");
         response.StatusCode = (int)HttpStatusCode.Forbidden;
         response.ContentType = "application/json";
+        response.KeepAlive = false;
         response.ContentLength64 = body.Length;
         response.OutputStream.Write(body);
     }
