@@ -23,6 +23,7 @@ public partial class MainWindow : Window
     private bool _closing;
     private bool _closeConfirmed;
     private Point? _dragStart;
+    private ListViewItem? _pressedSelectedRow;
 
     public MainWindow(MainViewModel viewModel, OnlineLicenseSession session)
     {
@@ -118,11 +119,34 @@ public partial class MainWindow : Window
     private void PhotoList_OnPreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         // A press on a row, outside its name box, may start moving the selected photos.
-        _dragStart = e.OriginalSource is DependencyObject source
-            && ItemsControl.ContainerFromElement(PhotoList, source) is ListViewItem
-            && !IsInsideTextBox(source)
-            ? e.GetPosition(PhotoList)
+        var row = e.OriginalSource is DependencyObject source && !IsInsideTextBox(source)
+            ? ItemsControl.ContainerFromElement(PhotoList, source) as ListViewItem
             : null;
+        _dragStart = row is null ? null : e.GetPosition(PhotoList);
+        // A plain press on a selected row keeps the selection, so a drag moves every selected
+        // photo; released without a drag, it selects that row alone.
+        _pressedSelectedRow = row is { IsSelected: true } && Keyboard.Modifiers == ModifierKeys.None ? row : null;
+        e.Handled = _pressedSelectedRow is not null;
+    }
+
+    private void PhotoList_OnPreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+    {
+        if (_pressedSelectedRow is not { DataContext: PhotoViewModel photo } row)
+        {
+            return;
+        }
+        _pressedSelectedRow = null;
+        row.Focus();
+        if (!Equals(PhotoList.SelectedItem, photo))
+        {
+            PhotoList.SelectedItem = photo;
+            return;
+        }
+        // Setting the current item again changes nothing: the others are unselected one by one.
+        foreach (var other in PhotoList.SelectedItems.Cast<object>().Where(item => item != photo).ToArray())
+        {
+            PhotoList.SelectedItems.Remove(other);
+        }
     }
 
     private void PhotoList_OnPreviewMouseMove(object sender, MouseEventArgs e)
@@ -138,6 +162,7 @@ public partial class MainWindow : Window
             return;
         }
         _dragStart = null;
+        _pressedSelectedRow = null;
         DragDrop.DoDragDrop(PhotoList, new DataObject(typeof(PhotoViewModel[]), SelectedPhotos().ToArray()), DragDropEffects.Move);
     }
 
@@ -162,9 +187,26 @@ public partial class MainWindow : Window
     private void MoveSelected(int offset)
     {
         _viewModel.MoveSelected(offset);
+        ScrollToSelected();
+    }
+
+    private void ScrollToSelected()
+    {
         if (_viewModel.SelectedPhoto is { } photo)
         {
             PhotoList.ScrollIntoView(photo);
+        }
+    }
+
+    protected override void OnPreviewKeyDown(KeyEventArgs e)
+    {
+        base.OnPreviewKeyDown(e);
+        // PageUp/PageDown step to the previous or next photo, except while typing in a text box.
+        if (e.Key is Key.PageUp or Key.PageDown && Keyboard.FocusedElement is not TextBox)
+        {
+            _viewModel.SelectRelative(e.Key == Key.PageUp ? -1 : 1);
+            ScrollToSelected();
+            e.Handled = true;
         }
     }
 
@@ -183,6 +225,10 @@ public partial class MainWindow : Window
     private void RotateRight_OnClick(object sender, RoutedEventArgs e) => _viewModel.SelectedPhoto?.Rotate(clockwise: true);
 
     private void ClearMarks_OnClick(object sender, RoutedEventArgs e) => _viewModel.SelectedPhoto?.ClearAllMarks();
+
+    private void ClearSpots_OnClick(object sender, RoutedEventArgs e) => _viewModel.SelectedPhoto?.ClearSpots();
+
+    private void ClearBox_OnClick(object sender, RoutedEventArgs e) => _viewModel.SelectedPhoto?.ClearBox();
 
     private void ResetOpinion_OnClick(object sender, RoutedEventArgs e) => _viewModel.SelectedPhoto?.ResetOpinion();
 

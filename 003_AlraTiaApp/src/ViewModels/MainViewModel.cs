@@ -179,6 +179,7 @@ public sealed class MainViewModel : ObservableObject
             // Any edit through this setter, clearing included, fixes the date: RefreshOrder stops
             // overwriting it and GetReportDate uses it for every photo.
             _dateManuallyEdited = true;
+            OnPropertyChanged(nameof(HasManualDateOverride));
             // Bumping the revision makes a weather fetch already in flight discard its result.
             _weatherInputRevision++;
             UpdateAutomaticWeatherDisplay();
