@@ -74,6 +74,9 @@ public sealed class AsosDailyStandIn : IDisposable
                 return;
             }
             using var response = context.Response;
+            // Each answer closes its connection: the listener may drop a kept-alive one that the
+            // client sends its next request on, which then gets no answer.
+            response.KeepAlive = false;
             if (context.Request.Url?.AbsolutePath != ServicePath)
             {
                 response.StatusCode = 404;
