@@ -198,7 +198,7 @@ public static class FlukeIs2Reader
             if (document.RootElement.TryGetProperty("IRPROP_THERMAL_IMAGE_CAPTURE_DATE_TIME", out var value)
                 && value.ValueKind == JsonValueKind.String
                 && DateTime.TryParseExact(value.GetString()?.Trim('"', ' ') ?? string.Empty, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var capturedAt))
-                return capturedAt.Date;
+                return capturedAt;
         }
         catch (JsonException) { }
         return null;
