@@ -945,6 +945,7 @@ public sealed class MainViewModel : ObservableObject
             return;
         }
         Photos.Move(index, target);
+        _hasUnsavedEdits = true;
         RefreshOrder();
     }
 
