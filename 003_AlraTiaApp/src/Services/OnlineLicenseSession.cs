@@ -466,6 +466,10 @@ public sealed class OnlineLicenseSession : IApplicationLicenseService, ILicenseS
             Notify();
             return false;
         }
+        catch (OperationCanceledException) when (_disposed)
+        {
+            return false;
+        }
         catch (Exception exception) when (
             exception is IOException or UnauthorizedAccessException or
             CryptographicException or JsonException or System.ComponentModel.Win32Exception or ArgumentException or ObjectDisposedException)
