@@ -14,7 +14,7 @@ public static class AsosStationRegistry
     /// </summary>
     public const string CatalogSha256 = "ea3f30ddb0a72ed1f98a97f24618bbf5c9b7e13328cbd61d577da3f4535a5d15";
 
-    // <station> → ((effective_from, effective_to|null),...), дни UTC.
+    // <station> → ((effective_from, effective_to|null),...), in UTC days.
     private static readonly System.Collections.Frozen.FrozenDictionary<int, System.ValueTuple<System.DateOnly, System.DateOnly?>[]> Periods =
         new System.Collections.Generic.Dictionary<int, System.ValueTuple<System.DateOnly, System.DateOnly?>[]>
         {
@@ -136,7 +136,7 @@ public static class AsosStationRegistry
     public static System.Collections.Generic.IReadOnlySet<int> StationIds { get; } =
         Periods.Keys.ToFrozenSet();
 
-    /// <summary>Работала ли станция в день day (UTC).</summary>
+    /// <summary>Whether the station was operating on the given day (UTC).</summary>
     public static bool IsOperatingAt(int station, System.DateOnly day) =>
         Periods.TryGetValue(station, out var ps) &&
         ps.Any(p => p.Item1 <= day && (p.Item2 is null || day <= p.Item2.Value));
