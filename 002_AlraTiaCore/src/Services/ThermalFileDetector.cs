@@ -58,13 +58,13 @@ public static class ThermalFileDetector
                 return current;
             }
 
-            int wanted = stream.Read(tail, 0, tail.Length);
-            if (wanted == 0)
+            int bytesRead = stream.Read(tail, 0, tail.Length);
+            if (bytesRead == 0)
             {
                 return current;
             }
 
-            header.Write(tail.AsSpan(0, wanted));
+            header.Write(tail.AsSpan(0, bytesRead));
         }
     }
 
@@ -80,7 +80,7 @@ public static class ThermalFileDetector
             {
                 flir = true;
             }
-            else if (marker == 0xE9
+            else if (marker == FlukeJpegEmbedding.Marker
                 && FlukeJpegEmbedding.IsCarrierPayload(payload))
             {
                 fluke = true;
