@@ -17,6 +17,7 @@ public static class FlukeLegacyIs2Reader
     private const ushort CaptureSection = 0x0042;
     private const int ImageHeaderBytes = 12;
     private const int MaximumCalibrationBands = 16;
+    private const int CalibrationEntryBytes = 16;
     private const string Help = "원본 파일과 카메라 모델명을 보내주시면 지원을 추가하겠습니다.";
 
     public static FlukeIs2Image Read(byte[] is2)
@@ -114,22 +115,21 @@ public static class FlukeLegacyIs2Reader
     {
         if (section.Length < 42) throw new FlukeFormatNotSupportedException("Fluke 구형 IS2 파일에 보정 정보가 없어 온도를 계산할 수 없습니다.");
         ushort count = BinaryPrimitives.ReadUInt16BigEndian(section[40..]);
-        // MaximumCalibrationBands doubles as the 16-byte entry size. Band entries start at byte
-        // 42.
-        if (count > MaximumCalibrationBands || count == 0 || section.Length < 42 + MaximumCalibrationBands * count)
+        // Band entries start at byte 42.
+        if (count > MaximumCalibrationBands || count == 0 || section.Length < 42 + CalibrationEntryBytes * count)
             throw new FlukeFormatNotSupportedException("Fluke 구형 IS2의 보정표 형식이 검증한 형식과 다릅니다. 원본 파일과 카메라 모델명을 보내주시면 지원을 추가하겠습니다.");
         List<FlukeCalibrationSegment> segments = new(count);
         for (int i = 0; i < count; i++)
         {
             // Entry layout: int16 low and high temperatures in tenths (2345 → 234.5), then float32
-            // low raw, high raw and coefficient.
-            ReadOnlySpan<byte> entry = section.Slice(42 + MaximumCalibrationBands * i, MaximumCalibrationBands);
+            // coefficients C, B and A.
+            ReadOnlySpan<byte> entry = section.Slice(42 + CalibrationEntryBytes * i, CalibrationEntryBytes);
             double lowTemp = BinaryPrimitives.ReadInt16BigEndian(entry) / 10.0;
             double highTemp = BinaryPrimitives.ReadInt16BigEndian(entry[2..]) / 10.0;
-            double lowRaw = BinaryPrimitives.ReadSingleBigEndian(entry[4..]);
-            double highRaw = BinaryPrimitives.ReadSingleBigEndian(entry[8..]);
+            double c = BinaryPrimitives.ReadSingleBigEndian(entry[4..]);
+            double b = BinaryPrimitives.ReadSingleBigEndian(entry[8..]);
             double a = BinaryPrimitives.ReadSingleBigEndian(entry[12..]);
-            segments.Add(new FlukeCalibrationSegment(lowTemp, highTemp, a, highRaw, lowRaw));
+            segments.Add(new FlukeCalibrationSegment(lowTemp, highTemp, a, b, c));
         }
         // A curve rejected by its constructor is rewrapped so callers see one exception type for
         // unsupported files.
