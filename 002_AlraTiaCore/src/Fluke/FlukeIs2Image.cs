@@ -23,14 +23,14 @@ public sealed record FlukeVisibleFieldOfView(
             return (0, 0, 0);
         }
 
-        double jpgPerThermal = (double)realWidth / ImageWidth;
+        double jpgPerThermalX = (double)realWidth / ImageWidth;
         double jpgPerThermalY = (double)realHeight / ImageHeight;
-        double scale = realWidth / (Width * jpgPerThermal);
+        double scale = realWidth / (Width * jpgPerThermalX);
         if (scale <= 1.0)
             return (0, 0, 0);
 
         // The offsets are the view centre minus the JPEG centre, in JPEG pixels.
-        double cx = (X + Width / 2.0) * jpgPerThermal;
+        double cx = (X + Width / 2.0) * jpgPerThermalX;
         double cy = (Y + Height / 2.0) * jpgPerThermalY;
         return (scale, cx - realWidth / 2.0, cy - realHeight / 2.0);
     }

@@ -264,10 +264,10 @@ public static class FlukeIs2Reader
     private static double? Float(IReadOnlyList<FlukeProtobuf.Field> fields, int number) =>
         FlukeProtobuf.Find(fields, number) is { Type: FlukeProtobuf.WireType.Fixed32 } value ? value.Float32 : null;
 
-    private static byte[] ReadEntry(ZipArchive archive, string name)
+    private static byte[]? ReadEntry(ZipArchive archive, string name)
     {
         var entry = archive.GetEntry(name);
-        if (entry is null) return null!;
+        if (entry is null) return null;
         if (entry.Length > MaximumEntryBytes) throw new InvalidDataException("Fluke IS2 파일 안의 항목이 너무 큽니다.");
         using var source = entry.Open();
         // The int cast fits because Length was already checked against 64 MiB.
