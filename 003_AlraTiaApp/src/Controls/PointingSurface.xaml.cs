@@ -520,8 +520,8 @@ public partial class PointingSurface : UserControl
 
             if (Photo.GetBoxExtrema() is { } extrema)
             {
-                AddPointer(extrema.Item1, true, Brushes.Red);
-                AddPointer(extrema.Item2, false, Brushes.DodgerBlue);
+                AddPointer(extrema.Hot, true, Brushes.Red);
+                AddPointer(extrema.Cold, false, Brushes.DodgerBlue);
             }
         }
 

@@ -111,7 +111,7 @@ public sealed partial class PhotoViewModel : ObservableObject
             // Camera marks are used only for a fresh photo. Take comes before Where, so an
             // off-grid camera spot is dropped rather than replaced by a fourth one.
             _spots.AddRange(photo.CameraSpots
-                .Take(3)
+                .Take(ThermalEvaluator.MaximumSpotCount)
                 .Where(IsInside));
             _box = photo.CameraBox is { } cameraBox ? ClampBox(cameraBox) : null;
         }
@@ -145,7 +145,7 @@ public sealed partial class PhotoViewModel : ObservableObject
                     .Where(value => value is not null && value.Length >= 2)
                     .Select(point => new ThermalPoint(point[0], point[1]))
                     .Where(IsInside)
-                    .Take(3));
+                    .Take(ThermalEvaluator.MaximumSpotCount));
             }
             if (saved.Box is { Length: >= 4 })
                 _box = ClampBox(new ThermalBox(saved.Box[0], saved.Box[1], saved.Box[2], saved.Box[3]));
@@ -388,8 +388,8 @@ public sealed partial class PhotoViewModel : ObservableObject
         {
             // Blank text, or text equal to the automatic opinion, is stored as null. The result
             // then keeps following the grade until the user writes something different.
-            var automatic = string.IsNullOrWhiteSpace(value) || value == Opinion ? null : value;
-            if (SetProperty(ref _userOpinion, automatic)) OnPropertyChanged(nameof(IsOpinionAutomatic));
+            var userOpinion = string.IsNullOrWhiteSpace(value) || value == Opinion ? null : value;
+            if (SetProperty(ref _userOpinion, userOpinion)) OnPropertyChanged(nameof(IsOpinionAutomatic));
         }
     }
 
@@ -448,7 +448,7 @@ public sealed partial class PhotoViewModel : ObservableObject
     {
         // Only three spots are allowed. A point outside the image is rejected and false is
         // returned.
-        if (_spots.Count >= 3 || !IsInside(point)) return false;
+        if (_spots.Count >= ThermalEvaluator.MaximumSpotCount || !IsInside(point)) return false;
         _spots.Add(point);
         RecalculateMarks();
         return true;
