@@ -865,8 +865,8 @@ public sealed class MainViewModel : ObservableObject
         // Temperatures are captured now, per photo from its own region and report date, so later
         // cache changes can't affect a report in progress; a photo missing from reportDates makes
         // the returned function throw KeyNotFoundException.
-        var temperatures = reportDates.ToDictionary(page => page.Key, page =>
-            _weatherReadings.TryGetValue(new WeatherQuery(page.Key.WeatherRegion.StationId, page.Value), out var reading)
+        var temperatures = reportDates.ToDictionary(entry => entry.Key, entry =>
+            _weatherReadings.TryGetValue(new WeatherQuery(entry.Key.WeatherRegion.StationId, entry.Value), out var reading)
                 ? (double?)reading.Celsius
                 : null);
         return photo => temperatures[photo];
@@ -1027,16 +1027,16 @@ public sealed class MainViewModel : ObservableObject
     {
         if (!await VerifyBeforeNewOperationAsync()) return false;
         BeginOperation(status);
-        var operation = _operationCancellation!;
+        var cancellation = _operationCancellation!;
         var progress = new Progress<double>(value =>
         {
             // Progress reports from an earlier operation, or arriving after cancel, are ignored so
             // they cannot overwrite a newer status.
-            if (_operationCancellation != operation || operation.IsCancellationRequested) return;
+            if (_operationCancellation != cancellation || cancellation.IsCancellationRequested) return;
             ProgressValue = Math.Clamp(value * 100, 0, 100);
             Status = $"{status} {value:P0}";
         });
-        try { await action(progress, operation.Token); }
+        try { await action(progress, cancellation.Token); }
         finally { EndOperation(); }
         return true;
     }
