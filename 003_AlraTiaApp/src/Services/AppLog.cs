@@ -35,7 +35,7 @@ public static class AppLog
     {
         string root = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "MelleRel-AWS-Staging-Preview",
+            AwsPreviewBuildProfile.StorageNamespace,
             "Logs");
         Directory.CreateDirectory(root);
         // Names carry second resolution, so two sessions started in the same second share one

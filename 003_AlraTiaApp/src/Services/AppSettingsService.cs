@@ -29,7 +29,7 @@ public sealed class AppSettingsService
     {
         SettingsPath = settingsPath ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "MelleRel-AWS-Staging-Preview",
+            AwsPreviewBuildProfile.StorageNamespace,
             "thermal_report_config.json");
     }
 

@@ -39,7 +39,7 @@ public sealed partial class ExifToolThermalLoader
 
         // 사용자의 원본을 직접 건네고 대기하던 중 외부 프로그램이 같은 경로를 잠가 실패할 수 있다.
         // exiftool 전용 임시 사본을 읽고 원본 경로는 끝까지 화면 데이터와 출력 파일명에만 사용한다.
-        var tempDirectory = Path.Combine(Path.GetTempPath(), "MelleRel-AWS-Staging-Preview");
+        var tempDirectory = Path.Combine(Path.GetTempPath(), AwsPreviewBuildProfile.StorageNamespace);
         Directory.CreateDirectory(tempDirectory);
         // A GUID name per call keeps concurrent loads from sharing a temp file. The source
         // extension is kept.
@@ -95,7 +95,7 @@ public sealed partial class ExifToolThermalLoader
 
             // 표준 JPEG GPS/방향은 FLIR 원본에도 있는 경우가 많으므로 읽기 전용으로 읽는다.
             // 읽기/해석 실패가 원본 열화상 로드 자체를 막지 않도록 상태만 보관하고, 쓰기는 내보내기에서만 명시 처리한다.
-            var metadata2 = JpegMetadataService.Read(sourcePath, out var standardJpegMetadataSupported);
+            var savedMetadata = JpegMetadataService.Read(sourcePath, out var standardJpegMetadataSupported);
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -112,7 +112,7 @@ public sealed partial class ExifToolThermalLoader
                 Number(metadata, "OffsetX", 0),
                 Number(metadata, "OffsetY", 0),
                 ParseOrientationQuarterTurns(metadata),
-                metadata2,
+                savedMetadata,
                 standardJpegMetadataSupported);
         }
         finally

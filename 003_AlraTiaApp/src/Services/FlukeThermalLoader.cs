@@ -25,8 +25,8 @@ public sealed class FlukeThermalLoader
 
         var bytes = File.ReadAllBytes(sourcePath);
         byte[] is2;
-        AlraTiaMetadata? metadata2 = null;
-        bool supported2 = false;
+        AlraTiaMetadata? savedMetadata = null;
+        bool standardJpegMetadataSupported = false;
         // An embedded JPEG must yield an IS2 block; plain .is2 bytes are parsed as they are.
         // Standard JPEG metadata is read only in the embedded case and otherwise stays null and
         // unsupported.
@@ -37,7 +37,7 @@ public sealed class FlukeThermalLoader
                 throw new NotThermalImageException("Fluke 원본 데이터가 없는 일반 사진입니다.");
             }
             // 원본 EXIF/XMP는 Fluke 메타데이터 블록이 아닌 바이트열에도 있을 수 있다.
-            metadata2 = JpegMetadataService.Read(sourcePath, out supported2);
+            savedMetadata = JpegMetadataService.Read(sourcePath, out standardJpegMetadataSupported);
         }
         else
         {
@@ -90,8 +90,8 @@ public sealed class FlukeThermalLoader
             OffsetX: offsetX,
             OffsetY: offsetY,
             VisibleRotationQuarterTurns: 0,
-            Metadata: metadata2,
-            StandardJpegMetadataSupported: supported2));
+            Metadata: savedMetadata,
+            StandardJpegMetadataSupported: standardJpegMetadataSupported));
     }
 
     /// <summary>

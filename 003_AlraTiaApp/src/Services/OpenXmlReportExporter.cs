@@ -47,7 +47,7 @@ public sealed partial class OpenXmlReportExporter
         var stagingPath = plan.ReportPath + ".tmp-" + Guid.NewGuid().ToString("N");
         var renderRoot = Path.Combine(
             Path.GetTempPath(),
-            "MelleRel-AWS-Staging-Preview",
+            AwsPreviewBuildProfile.StorageNamespace,
             "Report-" + Guid.NewGuid().ToString("N"));
         var preparedCompositePaths = new string?[photos.Count];
         var preparationFailures = new string?[photos.Count];
@@ -180,8 +180,8 @@ public sealed partial class OpenXmlReportExporter
 
             var cancelled = SaveRadiometricImages(
                 photos,
-                preparedCompositePaths!,
-                preparationFailures!,
+                preparedCompositePaths,
+                preparationFailures,
                 options,
                 plan,
                 saved,
@@ -304,7 +304,7 @@ public sealed partial class OpenXmlReportExporter
         var insertionPoint = targetBody.ChildElements.FirstOrDefault(element => element is not SectionProperties);
         var blocks = coverBody.ChildElements
             .Where(element => element is not SectionProperties)
-            .Select(element => (OpenXmlElement)element.CloneNode(true))
+            .Select(element => element.CloneNode(true))
             .ToList();
         // Cover images live in the cover package; their parts are copied and blip ids rewritten,
         // or the pictures would point at relationships missing from the report.
