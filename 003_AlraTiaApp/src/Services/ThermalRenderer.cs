@@ -155,20 +155,20 @@ public static class ThermalRenderer
         if (scaleMode == "전체범위")
         {
             // 전체 범위는 비유한값을 제외한 최저·최고 실측값을 색상 기준으로 사용합니다.
-            var full = double.PositiveInfinity;
-            var peak = double.NegativeInfinity;
+            var lowest = double.PositiveInfinity;
+            var highest = double.NegativeInfinity;
             foreach (var value in temperatures)
                 if (double.IsFinite(value))
                 {
-                    if (value < full) full = value;
-                    if (value >= peak) peak = value;
+                    if (value < lowest) lowest = value;
+                    if (value >= highest) highest = value;
                 }
 
             // With no finite value the range is (0, 1). A flat image gets a span of one degree so
             // the later division never divides by zero.
-            return double.IsPositiveInfinity(full)
+            return double.IsPositiveInfinity(lowest)
                 ? (0, 1)
-                : peak - full < 1e-9 ? (full, full + 1) : (full, peak);
+                : highest - lowest < 1e-9 ? (lowest, lowest + 1) : (lowest, highest);
         }
 
         var finite = new List<double>(temperatures.Length);
@@ -178,11 +178,10 @@ public static class ThermalRenderer
         if (ordered.Length == 0) return (0, 1);
 
         // 자동 범위는 극단 픽셀 하나가 색상표를 지배하지 않도록 양쪽 2%를 제외하되, 화면의 온도와는 원자료 값을 유지합니다.
-        var adaptive = scaleMode != "전체범위";
         // With 101 finite values, lowIndex is floor(100×0.02)=2 and highIndex is
         // ceil(100×0.98)=98.
-        var lowIndex = adaptive ? (int)Math.Floor((ordered.Length - 1) * 0.02) : 0;
-        var highIndex = adaptive ? (int)Math.Ceiling((ordered.Length - 1) * 0.98) : ordered.Length - 1;
+        var lowIndex = (int)Math.Floor((ordered.Length - 1) * 0.02);
+        var highIndex = (int)Math.Ceiling((ordered.Length - 1) * 0.98);
         var low = ordered[Math.Clamp(lowIndex, 0, ordered.Length - 1)];
         var high = ordered[Math.Clamp(highIndex, 0, ordered.Length - 1)];
         return high - low < 1e-9 ? (low, low + 1) : (low, high);
@@ -269,7 +268,7 @@ public static class ThermalRenderer
             return (Lerp(cur.R, next.R, amount), Lerp(cur.G, next.G, amount), Lerp(cur.B, next.B, amount));
         }
         // 마지막 항목
-        return ((byte)255, (byte)255, (byte)240);
+        return (255, 255, 240);
     }
 
     private static readonly (double Offset, byte R, byte G, byte B)[] IronbowAnchors = [
@@ -507,11 +506,10 @@ public static class ThermalRenderer
                 drawing.DrawRectangle(new SolidColorBrush(GetPaletteColor(ratio, palette)), null,
                     new Rect(x, barTop + segment * segmentHeight, barWidth, segmentHeight + .5));
             }
-            var borderThickness = Math.Max(1, lineThickness);
             // A wider black stroke drawn under the white one leaves a dark rim, so the border
             // stays visible on any background.
-            drawing.DrawRectangle(null, new Pen(Brushes.Black, borderThickness + 2), new Rect(x, barTop, barWidth, barBottom - barTop));
-            drawing.DrawRectangle(null, new Pen(Brushes.White, borderThickness), new Rect(x, barTop, barWidth, barBottom - barTop));
+            drawing.DrawRectangle(null, new Pen(Brushes.Black, lineThickness + 2), new Rect(x, barTop, barWidth, barBottom - barTop));
+            drawing.DrawRectangle(null, new Pen(Brushes.White, lineThickness), new Rect(x, barTop, barWidth, barBottom - barTop));
             DrawTemperatureText(drawing, highLabel,
                 labelLeft + (labelSlotWidth - highLabel.WidthIncludingTrailingWhitespace) / 2, edgeMargin, alignRight: false);
             DrawTemperatureText(drawing, lowLabel,
