@@ -11,7 +11,7 @@ using System.Windows.Input;
 public partial class LocatorGuideDialog : Window
 {
     /// <summary>
-    /// 안내창 내용을 구성하고 알림판창 크기와 위치를 적용합니다.
+    /// 안내창 내용을 구성하고 안내창 크기와 위치를 적용합니다.
     /// </summary>
     public LocatorGuideDialog()
     {
@@ -77,7 +77,7 @@ public partial class LocatorGuideDialog : Window
     }
 
     /// <summary>
-    /// 제목 표시줄을 눌렀을 때 알림판창을 끌 수 있도록 처리합니다.
+    /// 제목 표시줄을 눌렀을 때 안내창을 끌 수 있도록 처리합니다.
     /// </summary>
     private void TitleBar_OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
@@ -88,7 +88,7 @@ public partial class LocatorGuideDialog : Window
     }
 
     /// <summary>
-    /// 닫기 버튼을 누르면 알림판창을 닫습니다.
+    /// 닫기 버튼을 누르면 안내창을 닫습니다.
     /// </summary>
     private void Close_OnClick(object sender, RoutedEventArgs e)
     {

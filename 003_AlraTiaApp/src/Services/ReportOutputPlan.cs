@@ -55,8 +55,8 @@ public sealed class ReportOutputPlan
             sourcePaths.Select(Path.GetFullPath).ToArray(), additionalProtectedPaths, identify);
         // Null when the folder does not exist yet; the conflict check then has no folder slot to
         // compare.
-        string? reportParent = inputs.Identify(reportFolder, true);
-        if (inputs.Conflicts(reportPath, reportParent, out _))
+        string? reportFolderIdentity = inputs.Identify(reportFolder, true);
+        if (inputs.Conflicts(reportPath, reportFolderIdentity, out _))
             throw new IOException(ReportConflict);
 
         // Keep the image folder name from the report stem.
@@ -102,7 +102,7 @@ public sealed class ReportOutputPlan
             destinations.Add(destination);
         }
         return new ReportOutputPlan(reportPath, imageFolder, destinations,
-                                    inputs, reportParent, imageIdentity);
+                                    inputs, reportFolderIdentity, imageIdentity);
     }
 
     public static bool IsReportReplaceable(string reportPath)
