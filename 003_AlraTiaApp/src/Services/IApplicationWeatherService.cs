@@ -11,8 +11,8 @@ public interface IApplicationWeatherService
     bool UsesServerWeather { get; }
 
     /// <summary>조회 조건에 맞는 기상 자료를 가져온다.</summary>
-    Task<MelleRel.Licensing.Weather.WeatherResponsePayload> FetchWeatherAsync(
-        MelleRel.Licensing.Weather.WeatherQuery query, CancellationToken ct = default);
+    Task<WeatherResponsePayload> FetchWeatherAsync(
+        WeatherQuery query, CancellationToken ct = default);
 
     /// <summary>기상 조회가 설정돼 있으면 true (기본값 false)</summary>
     bool IsWeatherConfigured => false;
