@@ -11,7 +11,7 @@ using System.Windows.Input;
 public partial class LocatorGuideDialog : Window
 {
     /// <summary>
-    /// 안내창 내용을 구성하고 안내창 크기와 위치를 적용합니다.
+    /// 안내창 내용을 구성하고 그 크기와 위치를 적용합니다.
     /// </summary>
     public LocatorGuideDialog()
     {
